@@ -1,0 +1,132 @@
+using System;
+using System.Runtime.Versioning;
+using Torritix.GalveVex.Plugins.CommonPlatformServices.Exceptions;
+using Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces;
+using Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities;
+using Torritix.GalveVex.Sdk.Common.Utilities.Logging;
+using Torritix.GalveVex.Sdk.Common;
+using Torritix.GalveVex.Sdk.Exceptions;
+
+namespace Torritix.GalveVex.Plugins.CommonPlatformServices
+{
+    [SupportedOSPlatform("windows")]
+    public class WmiSpd : ISpd
+    {
+        private enum SpdError : int
+        {
+            Nonspecific = 0xFFFF, //error resulted in -1
+            WriteRequestedProtectedArea = 0xFFFE,
+            InvalidHandle = 0xFFFD,
+            RequestOutsideSpdRange = 0xFFFC,
+            NoSpd = 0xFFFB
+        }
+
+        private readonly IA3Caller _caller;
+
+        // set to 0xA3
+        private readonly byte _A3Al = 0xA3;
+
+        // set to 63h
+        private readonly byte _SpdAh = 0x63;
+
+        private enum SpdRequest : int
+        {
+            ReadSpd = 0,
+            WriteSpd = 1,
+            SpdSize = 2,
+            CustomerUseAreaBase = 3,
+            CustomerUseAreaSize = 4
+        }
+
+        public int Handle { get; }
+
+        public WmiSpd(int handle, IA3Caller caller)
+        {
+            Handle = handle;
+            _caller = caller;
+        }
+
+        public byte[] GetData(int baseBlocks, int count)
+        {
+            Regs _regs = new Regs();
+            _regs.H.Al = _A3Al;
+            _regs.H.Ah = _SpdAh;
+            _regs.W.Bx = (UInt16)Handle;
+            _regs.D.Ebx = (_regs.D.Ebx << 16);
+            _regs.W.Cx = (UInt16)count;
+            _regs.D.Ecx = (_regs.D.Ecx << 16);
+            _regs.W.Cx = (UInt16)baseBlocks;
+            _regs.H.Bl = (byte)SpdRequest.ReadSpd;
+
+            return SpdReadWrite(ref _regs);
+        }
+
+        public int GetSize()
+        {
+            Regs _regs = new Regs();
+            _regs.H.Al = _A3Al;
+            _regs.H.Ah = _SpdAh;
+            _regs.W.Bx = (UInt16)Handle;
+            _regs.D.Ebx = (_regs.D.Ebx << 16);
+            _regs.H.Bl = (byte)SpdRequest.SpdSize;
+            SpdReadWrite(ref _regs);
+            return _regs.W.Cx;
+        }
+
+        public int GetCustomerUseAreaBase()
+        {
+            Regs _regs = new Regs();
+            _regs.H.Al = _A3Al;
+            _regs.H.Ah = _SpdAh;
+            _regs.W.Bx = (UInt16)Handle;
+            _regs.D.Ebx = (_regs.D.Ebx << 16);
+            _regs.H.Bl = (byte)SpdRequest.CustomerUseAreaBase;
+            SpdReadWrite(ref _regs);
+            return _regs.W.Bx;
+        }
+
+        public int GetCustomerUseAreaSize()
+        {
+            Regs _regs = new Regs();
+            _regs.H.Al = _A3Al;
+            _regs.H.Ah = _SpdAh;
+            _regs.W.Bx = (UInt16)Handle;
+            _regs.D.Ebx = (_regs.D.Ebx << 16);
+            _regs.H.Bl = (byte)SpdRequest.CustomerUseAreaSize;
+            SpdReadWrite(ref _regs);
+            return _regs.W.Cx;
+        }
+
+        private byte[] SpdReadWrite(ref Regs r)
+        {
+            byte[] output = _caller.SendA3WithRetBuff(ref r, 32);
+            SpdError error = (SpdError)r.W.Ax;
+            if (error == 0)
+            {
+                return output;
+            }
+            else if (error == SpdError.Nonspecific)
+            {
+                throw new DtpException($"{"GetData"}: Nonspecific error occurred while performing specified function ({error})");
+            }
+            else if (error == SpdError.WriteRequestedProtectedArea)
+            {
+                throw new ArgumentException($"{"GetData"}: Write was requested to protected area ({error})");
+            }
+            else if (error == SpdError.InvalidHandle)
+            {
+                throw new ArgumentException($"{"GetData"}: Invalid Type 17 Memory Device handle specified ({error})");
+            }
+            else if (error == SpdError.RequestOutsideSpdRange)
+            {
+                throw new ArgumentException($"{"GetData"}: Request is outside of SPD range ({error})");
+            }
+            else if (error == SpdError.NoSpd)
+            {
+                throw new DtpException($"{"GetData"}: There is no SPD (example: soldered down memory) ({error})");
+            }
+
+            throw new DtpException($"{"GetData"}: Unknown error occurred while performing specified function ({error})");
+        }
+    }
+}
