@@ -66,28 +66,28 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         public int? GetNominalSpeed(FanState fanState)
         {
-            return CpsCache.CacheGetOrAdd(this,
+            return CpsCache.CacheGetOrAdd<int?>(this,
                 ("GetNominalSpeed", Index, fanState),
                 _ => GetFanDataByA3Command((byte)FanRequest.NominalSpeed, (byte)fanState));
         }
 
         public int? GetSpeedTolerance(FanState fanState)
         {
-            return CpsCache.CacheGetOrAdd(this,
+            return CpsCache.CacheGetOrAdd<int?>(this,
                 ("GetSpeedTolerance", Index, fanState),
                 _ => GetFanDataByA3Command((byte)FanRequest.SpeedTolerance, (byte)fanState));
         }
 
         public int? GetNumberValidSamples()
         {
-            return CpsCache.CacheGetOrAdd(this,
+            return CpsCache.CacheGetOrAdd<int?>(this,
                 ("GetNumberValidSamples", Index, (FanState?)null),
                 _ => GetFanDataByA3Command((byte)FanRequest.NumberValidSamples, 0));
         }
 
         public int? GetNumberSamplingIntervals()
         {
-            return CpsCache.CacheGetOrAdd(this,
+            return CpsCache.CacheGetOrAdd<int?>(this,
                 ("GetNumberSamplingIntervals", Index, (FanState?)null),
                 _ => GetFanDataByA3Command((byte)FanRequest.NumberSamplingIntervals, 0));
         }

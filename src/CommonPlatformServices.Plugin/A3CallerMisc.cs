@@ -26,7 +26,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             _ = _caller.SendA3Cmd((byte)AdvanceBiosServices.A3CommandType.RestoreHardwareSMIs, 0x00, 0x00);
         }
 
-        public bool SetOneTimeBootDevice(BootDevice bootDevice)
+        public bool SetOneTimeBootDevice(CommonPlatformServices.BootDevice bootDevice)
         {
             ushort ax = _caller.SendA3CmdRetVal((byte)AdvanceBiosServices.A3CommandType.OneTimeBootDevice, (byte)bootDevice, 0x01);
             if (!_caller.IsCommandSuccess(ax))

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
+using Torritix.Client.Framework.Common;
 using Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities;
 using Torritix.GalveVex.Sdk.Common.Utilities.Logging;
@@ -68,7 +69,7 @@ public partial class A3CallerBattery : IBattery
         {
             return capacity;
         }
-        if (unitsOut == CapacityUnits.ma) // We don't have to worry about null so direct assignment won't get a compiler error.
+        if (unitsOut == CapacityUnits.mAh) // We don't have to worry about null so direct assignment won't get a compiler error.
         {
             return (int)(capacity / (voltage * 0.001));
         }
@@ -186,8 +187,8 @@ public partial class A3CallerBattery : IBattery
         _log?.Debug($"Get capacity of type {desiredCapacity} for battery location {BatteryLocation}");
         return CapacityUnitConverter(
             (GetCapacityMode()
-                ? CapacityUnits.mwh
-                : CapacityUnits.ma),
+                ? CapacityUnits.cWh
+                : CapacityUnits.mAh),
             units,
             (int)GetBatteryInfo(BatteryLocation, desiredCapacity) / (GetCapacityMode() ? 10 : 1),
             GetDesignVoltage());

@@ -155,9 +155,9 @@ public class A3CallerBiosLog : IBiosLog
             regs.H.Al = 0xA3;
             regs.H.Ah = 0x53;
             regs.H.Bl = (byte)0x00;/*Set Mode*/
+            regs.D.Ecx = 16;
             regs.W.Cx = setCode;
             regs.H.Bh = (byte)index;
-            regs.D.Ecx = 16;
             _caller.SendA3WithRetBuff(ref regs, 16);
 
             if (!_caller.IsCommandSuccess(regs.W.Ax))

@@ -34,9 +34,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             // which interface do we use to make the query
             object retrievalInstance = _intf switch
             {
-                SupportedDataRetrievalInterface.Wmi => retrieverInstances?.WmiInstance,
-                SupportedDataRetrievalInterface.SwSmi => retrieverInstances?.SwSmiInstance,
-                SupportedDataRetrievalInterface.BiosIntf => retrieverInstances?.BiosIntfInstance,
+                SupportedDataRetrievalInterface.A3Wmi => retrieverInstances?.WmiInstance,
+                SupportedDataRetrievalInterface.A3SwSmi => retrieverInstances?.SwSmiInstance,
+                SupportedDataRetrievalInterface.InboundCall => retrieverInstances?.BiosIntfInstance,
                 _ => null,
             };
 

@@ -42,7 +42,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             => Handlers.Value.Execute(Handlers, Instances, MethodBase.GetCurrentMethod().Name);
 
         /// <inheritdoc />
-        public bool SetOneTimeBootDevice(BootDevice bootDevice)
+        public bool SetOneTimeBootDevice(CommonPlatformServices.BootDevice bootDevice)
             => (bool)Handlers.Value.Execute(Handlers, Instances, MethodBase.GetCurrentMethod().Name, bootDevice).First();
 
         /// <inheritdoc />
@@ -51,7 +51,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         /// <inheritdoc />
         public ushort? RevisionCheck()
-            => (ushort)Handlers.Value.Execute(Handlers, Instances, MethodBase.GetCurrentMethod().Name).First();
+            => (ushort?)Handlers.Value.Execute(Handlers, Instances, MethodBase.GetCurrentMethod().Name).First();
 
         #endregion
     }

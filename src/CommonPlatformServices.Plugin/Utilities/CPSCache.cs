@@ -38,7 +38,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         /// </param>
         /// <param name="expiryInterval">Expiry interval in milliseconds (default: BatteryDataExpiryInterval).</param>
         /// <returns>The cached or newly created value of type T.</returns>
-        internal static T CacheGetOrUpdate<T>(this IBattery b, (string, uint) key, Func<(string deviceName, uint designCapacity), object> valueFactory, int expiryInterval = BatteryDataExpiryInterval)
+        internal static T CacheGetOrUpdate<T>(IBattery b, (string, uint) key, Func<(string deviceName, uint designCapacity), object> valueFactory, int expiryInterval = BatteryDataExpiryInterval)
         {
             // Try to return the cached value if it exists and is not expired
             if (!IsCacheExpired(expiryInterval) && _cacheMapBattery.TryGetValue((key.Item1, key.Item2), out object value))
@@ -50,7 +50,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             T v = (T)valueFactory((key.Item1, key.Item2));
             if (v != null)
             {
-                b.CacheUpdate((key.Item1, key.Item2), v);
+                CacheUpdate(b, (key.Item1, key.Item2), v);
             }
 
             _lastBatteryDataRetrievalTick = Environment.TickCount;
@@ -62,7 +62,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             return (Environment.TickCount - _lastBatteryDataRetrievalTick) >= expiryInterval;
         }
 
-        internal static void CacheUpdate(this IBattery b, (string, uint) key, object value)
+        internal static void CacheUpdate(IBattery b, (string, uint) key, object value)
         {
             _cacheMapBattery.AddOrUpdate((key.Item1, key.Item2), value, (k, v) => value);
         }

@@ -58,12 +58,12 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             {
                 SupportedDataRetrievalInterface.A3SwSmi => IsA3SwSmiSupported(),
                 SupportedDataRetrievalInterface.A3Wmi => IsA3WmiSupported(),
-                SupportedDataRetrievalInterface.ECIo => IsEcIoSupported(),
-                SupportedDataRetrievalInterface.ECMmIo => IsEcMmIoSupported(),
-                SupportedDataRetrievalInterface.OSApi => IsOsApiSupported(),
+                SupportedDataRetrievalInterface.WmiEcRam => IsEcIoSupported(),
+                SupportedDataRetrievalInterface.EcMmio => IsEcMmIoSupported(),
+                SupportedDataRetrievalInterface.OsCimWmi => IsOsApiSupported(),
                 SupportedDataRetrievalInterface.Msr => IsMsrSupported(),
                 SupportedDataRetrievalInterface.CpuMmio => IsCpuMmioSupported(),
-                SupportedDataRetrievalInterface.BIOSINTF => IsBiosIntfSupported(),
+                SupportedDataRetrievalInterface.InboundCall => IsBiosIntfSupported(),
                 _ => false,
             };
         }

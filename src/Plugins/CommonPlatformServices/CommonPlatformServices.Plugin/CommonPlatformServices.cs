@@ -96,8 +96,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                     {
                         new ECMmioBatteryRequestHandler(_methodSets, _log),
                         new ECRamAccessBatteryRequestHandler(_methodSets, _log),
-                        new A3BatteryRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                        new A3BatteryRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI),
+                        new A3BatteryRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                        new A3BatteryRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi),
                         new OsApiBatteryRequestHandler(_methodSets, _log),
                         new A3BatteryRequestHandler(_methodSets, _methodSets.BiosIntfCaller, _log, SupportedDataRetrievalInterface.InboundCall)
                     }), _log, true);
@@ -107,8 +107,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                 {
                     new ECMmioFanRequestHandler(_methodSets, _log),
                     new ECRamAccessFanRequestHandler(_methodSets, _log),
-                    new A3FanRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3FanRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI),
+                    new A3FanRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3FanRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi),
                     new A3FanRequestHandler(_methodSets, _methodSets.BiosIntfCaller, _log, SupportedDataRetrievalInterface.InboundCall)
                 }), _log, false);
             _thermalInstanceProvider = new InstanceProvider(
@@ -116,52 +116,52 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                 {
                     new ECMmioThermalRequestHandler(_methodSets, _log),
                     new ECRamAccessThermalRequestHandler(_methodSets, _log),
-                    new A3ThermalRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3ThermalRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI),
+                    new A3ThermalRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3ThermalRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi),
                     new A3ThermalRequestHandler(_methodSets, _methodSets.BiosIntfCaller, _log, SupportedDataRetrievalInterface.InboundCall)
                 }), _log, false);
             _paidInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3PaidRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3PaidRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3PaidRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3PaidRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _chargerInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3ChargerRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3ChargerRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3ChargerRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3ChargerRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _adaptorInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3AdaptorRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3AdaptorRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3AdaptorRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3AdaptorRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _seepromInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3SEepromRequestHandler (_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3SEepromRequestHandler (_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3SEepromRequestHandler (_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3SEepromRequestHandler (_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _lcdInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3LcdRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3LcdRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3LcdRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3LcdRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _biosLogInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new EcMmioBiosLogRequestHandler(_methodSets, _methodSets.EcMmioCaller, _log, SupportedDataRetrievalInterface.ECMMIO),
-                    new A3BiosLogRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3BiosLogRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new EcMmioBiosLogRequestHandler(_methodSets, _methodSets.EcMmioCaller, _log, SupportedDataRetrievalInterface.EcMmio),
+                    new A3BiosLogRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3BiosLogRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _miscInstanceProvider = new InstanceProvider(
                 new LinkedList<BaseDataRetrieveRequestHandler>(new List<BaseDataRetrieveRequestHandler>()
                 {
-                    new A3MiscRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.WMI),
-                    new A3MiscRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.SWSMI)
+                    new A3MiscRequestHandler(_methodSets, _methodSets.WmiCaller, _log, SupportedDataRetrievalInterface.A3Wmi),
+                    new A3MiscRequestHandler(_methodSets, _methodSets.SwSmiCaller, _log, SupportedDataRetrievalInterface.A3SwSmi)
                 }), _log, false);
             _daciCaller = new DaciCaller();
             _providerDictionary = new Dictionary<Type, InstanceProvider>()
@@ -338,7 +338,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                         throw new DtpException("EnumeratePrebootBiosIqSources: Invalid source " + c.Name);
 
                     }
-                    sources.Add((IPrebootBiosIqSource)Activator.CreateInstance(c)!);
+                    sources.Add((IPrebootBiosIqSource)Activator.CreateInstance(c, BindingFlags.DoNotWrapExceptions | BindingFlags.Public | BindingFlags.Instance, null, null, null)!);
                 }
                 catch (DtpException ex)
                 {
@@ -356,7 +356,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             }
             MmioBuffer buffer = new MmioBuffer(commandClass, new byte[] { subCommand }) ;
             MmioBuffer response = _mmioCaller.SendRequestBuffer(buffer);
-            if (response.Header.Status != MmioHeader.MmioStatus.Success)
+            if (response.Header.Status != MmioHeader.MmioStatus.MmioStatusSuccess)
             {
                 _log?.Debug($"Failure in getting EC MMIO event at command class {commandClass}, subcommand {subCommand}: {response.Header.Status}");
                 return null;
@@ -415,7 +415,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             //extracting the data from buffer(out parameters of DACI call)
             DaCallStandardInterface dACallStandardInterfaceResponse = ByteMapper
                 .BytesToStruct<DaCallStandardInterface>(buffer);
-            if (dACallStandardInterfaceResponse.cbRes1 != DaciErrorCodeEnum.Success)
+            if (dACallStandardInterfaceResponse.cbRes1 != DaciErrorCodeEnum.NoError)
             {
                 throw new DtpException($"Error executing DACI command. Unable to send data to the BIOS: {dACallStandardInterfaceResponse.cbRes1} ({(int)dACallStandardInterfaceResponse.cbRes1})");
             }

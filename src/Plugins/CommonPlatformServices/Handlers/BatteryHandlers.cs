@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Torritix.Client.Framework.Common;
 using Torritix.GalveVex.Plugins.CommonPlatformServices.Exceptions;
 using Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.GalveVex.Sdk.Common;
