@@ -50,7 +50,7 @@ public class ChainTests
     public void InstancesComeFromTheNextNodeWhenANodeFindsNoDevice()
     {
         // the x64 EC MMIO does not count the sensors on this copy; the Arm64 machine has no EC at all
-        TestMachine.WithChanged("ecmmio.txt", text => text.Replace("03 02 => 00 03", ""), () =>
+        TestMachine.WithChanged("ecmmio.txt", text => text.Replace("03 02 => 00 03", ""), _ =>
         {
             var thermals = TestMachine.CreatePlugin().EnumerateThermals();
 

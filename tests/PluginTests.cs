@@ -34,7 +34,7 @@ public class PluginTests
     [Fact]
     public void OnlyTheOsAndCpuInterfacesAreSupportedOffTorritixSystems()
     {
-        TestMachine.WithChanged("registry.txt", text => text.Replace("Torritix Inc.", "Other Corp."), () =>
+        TestMachine.WithChanged("registry.txt", text => text.Replace("Torritix Inc.", "Other Corp."), _ =>
         {
             var supported = TestMachine.CreatePlugin().GetSupportedInterfaces();
 

@@ -1,4 +1,4 @@
-using Torritix.GalveVex.Plugins.CommonPlatformServices;
+using System.Runtime.InteropServices;
 using Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities;
 using Torritix.GalveVex.Sdk.Common.PluginInterfaces;
 using Torritix.GalveVex.Sdk.Common.Utilities.Logging;
@@ -25,9 +25,10 @@ internal static class TestMachine
     public static CommonPlatformServices CreatePlugin() => new(new Agent());
 
     /// <summary>
-    /// Runs on a copy of the machine whose file is changed by the edit; the plug-in's caches start empty.
+    /// Runs on a copy of the machine whose file is changed by the edit; the plug-in's caches are emptied after it.
+    /// The test gets the copy's folder.
     /// </summary>
-    public static void WithChanged(string file, Func<string, string> edit, Action test)
+    public static void WithChanged(string file, Func<string, string> edit, Action<string> test)
     {
         var source = Path.Combine(AppContext.BaseDirectory, "machine", string.IsNullOrEmpty(Name) ? "x64" : Name);
         var copy = Directory.CreateTempSubdirectory("cps-machine-").FullName;
@@ -41,17 +42,31 @@ internal static class TestMachine
         File.WriteAllText(changed, edit(File.Exists(changed) ? File.ReadAllText(changed) : ""));
         try
         {
-            Environment.SetEnvironmentVariable("CPS_MACHINE", copy);
-            CpsCache.Clear();
-            test();
+            SetMachine(copy);
+            test(copy);
         }
         finally
         {
-            Environment.SetEnvironmentVariable("CPS_MACHINE", Name);
+            SetMachine(Name);
             CpsCache.Clear();
             Directory.Delete(copy, true);
         }
     }
+
+    /// <summary>
+    /// Sets CPS_MACHINE for the managed stand-ins and for the native ones, which read the process environment.
+    /// </summary>
+    private static void SetMachine(string? machine)
+    {
+        Environment.SetEnvironmentVariable("CPS_MACHINE", machine);
+        _ = machine == null ? unsetenv("CPS_MACHINE") : setenv("CPS_MACHINE", machine, 1);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [DllImport("libc")]
+    private static extern int unsetenv(string name);
 
     private sealed class Agent : IAgent
     {
