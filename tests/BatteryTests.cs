@@ -150,6 +150,7 @@ public class BatteryTests
         var batteries = TestMachine.CreatePlugin().EnumerateBatteries();
 
         batteries[0].ControlBatteryAnalytics(AnalyticsCommand.Start);
-        Assert.ThrowsAny<Exception>(() => batteries[1].ControlBatteryAnalytics(AnalyticsCommand.Start));
+        // the firmware refuses the second battery: A3 reads it as a bad location, BIOSINTF as a failed call
+        Assert.Throws(TestMachine.Expect(typeof(ArgumentException), typeof(DtpException)), () => batteries[1].ControlBatteryAnalytics(AnalyticsCommand.Start));
     }
 }

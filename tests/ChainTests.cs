@@ -58,4 +58,17 @@ public class ChainTests
             Assert.Equal(TestMachine.Expect(46, 41), thermals[0].GetCurrentTemperatureReading()!.Value.Temperature);
         });
     }
+
+    [Fact]
+    public void ANullAnswerIsHandedOnAndTheLastNodesNullReachesTheCaller()
+    {
+        // without its WMI class the A3 WMI node answers null, and the SW SMI node reads the table; on Arm64 BIOSINTF answers
+        TestMachine.WithChanged("wmi.txt", text => text.Replace("[root\\dcim\\sysman\\diagnostics:LegacyDiags]\nName = LegacyDiags\n", ""), _ =>
+        {
+            var fans = TestMachine.CreatePlugin().EnumerateFans();
+
+            Assert.Equal(TestMachine.Expect(5000, 4500), fans[0].GetNominalSpeed(FanState.High));
+            Assert.Null(fans[1].GetNominalSpeed(FanState.Off));
+        });
+    }
 }

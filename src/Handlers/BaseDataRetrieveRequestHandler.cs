@@ -76,7 +76,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
         /// <summary>
         /// Runs functionName on the instance, and hands the call on to the next node when this node has no instance,
-        /// finds no device, or its instance answers NotImplementedException or NotSupportedException.
+        /// finds no device, or its instance answers null (from a method that returns a value), NotImplementedException
+        /// or NotSupportedException. The last node's answer, null included, reaches the caller.
         /// </summary>
         protected List<object> ExecuteMethod(LinkedListNode<BaseDataRetrieveRequestHandler> handler, DataRetrieverInstanceSet retrieverInstances, object? retrievalInstance, string functionName, params object[] parameters)
         {
@@ -104,7 +105,12 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             {
                 try
                 {
-                    return [method.Invoke(retrievalInstance, parameters)!];
+                    var result = method.Invoke(retrievalInstance, parameters);
+                    if (result != null || method.ReturnType == typeof(void) || next == null)
+                    {
+                        return [result!];
+                    }
+                    _log?.Debug($"{_intf}: {functionName} answered null");
                 }
                 catch (TargetInvocationException ex) when (ex.InnerException is NotImplementedException or NotSupportedException && next != null)
                 {
