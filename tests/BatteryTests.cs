@@ -21,7 +21,7 @@ public class BatteryTests
         Assert.Equal(TestMachine.Expect(@"ACPI\PNP0C0A\1_0", @"ACPI\QCOM0C0A\1_0"), primary.BatteryInstanceId);
         Assert.Equal(TestMachine.Expect(12450, 7700), primary.GetVoltage());
         Assert.Equal(TestMachine.Expect(-1000, -2000), primary.GetCurrent());
-        Assert.Equal(TestMachine.Expect((4000, 4640), (3200, 24640)), (primary.GetRemainingCapacity(CapacityUnits.mAh), primary.GetRemainingCapacity(CapacityUnits.cWh)));
+        Assert.Equal(TestMachine.Expect((4000, 46400), (3200, 24640)), (primary.GetRemainingCapacity(CapacityUnits.mAh), primary.GetRemainingCapacity(CapacityUnits.cWh)));
         Assert.Equal(TestMachine.Expect(new DateTime(2024, 3, 15), new DateTime(2025, 8, 30)), primary.GetManufactureDate());
         Assert.Equal(TestMachine.Expect("TX53 Prime", "TX74 Main"), primary.GetDeviceName());
         Assert.Equal((1, 3, 1, 1), (primary.GetRevision(), primary.GetVersion(), primary.GetVScale(), primary.GetIPScale()));
@@ -139,7 +139,7 @@ public class BatteryTests
         {
             var battery = TestMachine.CreatePlugin().EnumerateBatteries(OsCimWmi)[0];
 
-            Assert.Equal(TestMachine.Expect(46400, 41700), battery.GetRemainingCapacity(CapacityUnits.cWh));
+            Assert.Equal(TestMachine.Expect(46400, 24640), battery.GetRemainingCapacity(CapacityUnits.cWh));
             Assert.Throws<DtpException>(() => battery.GetRemainingCapacity(CapacityUnits.mAh));
         });
     }

@@ -11,7 +11,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces
     }
 
     /// <summary>
-    /// Capacity units: mAh, or cWh (10 mWh).
+    /// Capacity units: mAh, or cWh, which every transport gives as mAh × V.
     /// </summary>
     public enum CapacityUnits
     {

@@ -44,10 +44,10 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public string? BatteryInstanceId => null;
 
         /// <summary>
-        /// Converts a capacity in mAh to the units asked for (cWh at the given voltage in mV).
+        /// Converts a capacity in mAh to the units asked for (cWh: mAh × V at the given voltage in mV, as A3 converts it).
         /// </summary>
         internal static int CapacityUnitConverter(CapacityUnits? units, int capacity, int voltage) =>
-            units == CapacityUnits.cWh ? (int)(capacity * voltage * 0.0001) : capacity;
+            units == CapacityUnits.cWh ? (int)(capacity * voltage * 0.001) : capacity;
 
         /// <summary>
         /// The argument of the battery manager request for a block of raw analytics data.
