@@ -113,7 +113,7 @@ Show("Progress codes (previous, current, power events)", () =>
 
 Section("Misc BIOS services");
 Show("Device 1 vendor id, device id, status", () => $"{cps.MiscInstance!.GetDeviceIdAndVendorId(1):X4}, {cps.MiscInstance!.GetDeviceIdAndVendorId(1, true):X4}, {cps.MiscInstance!.GetDeviceStatus(1)}");
-Show("Installed items", () => cps.MiscInstance!.InstalledItemStatusCheck()!.Select(i => $"{i.Type}/{i.Status}/{i.Data} {i.AssetInfo.TrimEnd('\0')}"));
+Show("Installed items", () => cps.MiscInstance!.InstalledItemStatusCheck()?.Select(i => $"{i.Type}/{i.Status}/{i.Data} {i.AssetInfo.TrimEnd('\0')}"));
 Show("Revision (A3 WMI, A3 SW SMI)", () => $"{cps.MiscInstanceByInterface(SupportedDataRetrievalInterface.A3Wmi)?.RevisionCheck():X4}, {cps.MiscInstanceByInterface(SupportedDataRetrievalInterface.A3SwSmi)?.RevisionCheck():X4}");
 
 Section("Memory SPD");
