@@ -42,6 +42,7 @@ public class BatteryTests
         var batteries = TestMachine.CreatePlugin().EnumerateBatteries(transport);
 
         Assert.Equal(TestMachine.Expect(x64Count, arm64Count), batteries.Count);
+        Assert.All(batteries.Take(1), b => Assert.Equal(TestMachine.Expect(12450, 7700), b.GetVoltage()));
     }
 
     [Fact]
@@ -85,8 +86,10 @@ public class BatteryTests
         }
         TestMachine.WithChanged("ecmmio.txt", text => text, machine =>
         {
-            var battery = TestMachine.CreatePlugin().EnumerateBatteries(EcMmio)[0];
+            var batteries = TestMachine.CreatePlugin().EnumerateBatteries(EcMmio);
+            var battery = batteries[0];
             var voltage = battery.GetVoltage();
+            var secondVoltage = batteries[1].GetVoltage();
             var ecmmio = Path.Combine(machine, "ecmmio.txt");
             File.WriteAllText(ecmmio, File.ReadAllText(ecmmio).Replace("00 40 00 CA 0B A2 30", "00 40 00 CA 0B 98 30"));
 
@@ -94,6 +97,10 @@ public class BatteryTests
             Assert.Equal(12450, battery.GetVoltage());
             Thread.Sleep(1100);
             Assert.Equal(12440, battery.GetVoltage());
+
+            // one battery's refresh does not keep another's old reading
+            File.WriteAllText(ecmmio, File.ReadAllText(ecmmio).Replace("00 40 00 AF 0B 16 30", "00 40 00 AF 0B 0C 30"));
+            Assert.Equal((12310, 12300), (secondVoltage, batteries[1].GetVoltage()));
         });
     }
 
@@ -110,7 +117,7 @@ public class BatteryTests
             Assert.Throws<ArgumentException>(() => invalid.GetVoltage());
         }
 
-        TestMachine.WithChanged("smi.txt", text => text.Replace("bl=01 bh=09 => ax=30A2", "bl=01 bh=09 => ax=FFFE").Replace("bl=01 bh=09 => ax=0000", "bl=01 bh=09 => ax=FFFE"), _ =>
+        TestMachine.WithChanged("smi.txt", text => text.Replace("bl=01 bh=09 => ax=0000", "bl=01 bh=09 => ax=FFFE"), _ =>
         {
             var battery = new A3CallerBattery(BatteryLocation.Primary, A3Caller(), TestMachine.Log);
 
@@ -141,6 +148,21 @@ public class BatteryTests
 
             Assert.Equal(TestMachine.Expect(46400, 24640), battery.GetRemainingCapacity(CapacityUnits.cWh));
             Assert.Throws<DtpException>(() => battery.GetRemainingCapacity(CapacityUnits.mAh));
+        });
+    }
+
+    [Fact]
+    public void OsReadingsOfAnEntryThatIsNotFoundThrow()
+    {
+        var (instance, name) = TestMachine.Expect((@"ACPI\PNP0C0A\1_0", "TX53 Prime"), (@"ACPI\QCOM0C0A\1_0", "TX74 Main"));
+        TestMachine.WithChanged("wmi.txt", text => text.Replace($"BatteryStatus]\nInstanceName = {instance}", "BatteryStatus]\nInstanceName = none")
+            .Replace($"Win32_Battery]\nName = {name}", "Win32_Battery]\nName = none"), _ =>
+        {
+            var battery = TestMachine.CreatePlugin().EnumerateBatteries(OsCimWmi)[0];
+
+            Assert.Throws<DtpException>(() => battery.GetFullChargeCapacity(CapacityUnits.mAh));
+            Assert.Throws<DtpException>(() => battery.GetRelativeStateOfCharge());
+            Assert.Throws<DtpException>(() => battery.GetDesignVoltage());
         });
     }
 

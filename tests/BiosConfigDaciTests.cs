@@ -89,6 +89,11 @@ public class BiosConfigDaciTests
         var error = Assert.Throws<DtpException>(() => plugin.CallDaci(new DaCallStandardInterface { Class = 0, Selector = 0, cbArg1 = 0xFFFF }));
 
         Assert.Contains("(-3)", error.Message);
+        if (TestMachine.IsArm)
+        {
+            // BIOSINTF refuses a wrong password before the call reaches the BIOS
+            Assert.Throws<DtpException>(() => plugin.CallDaci(new DaCallStandardInterface { Class = 0x11, Selector = 2 }, "WrongAdmin"));
+        }
     }
 
     [Theory]

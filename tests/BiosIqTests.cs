@@ -89,6 +89,28 @@ public class BiosIqTests
     }
 
     [Fact]
+    public void APolicyThatCannotBeReadOrWrittenThrows()
+    {
+        var policy = new BiosIqDynamicPolicy(TestMachine.Log);
+        if (TestMachine.IsArm)
+        {
+            // the Arm64 machine has no BIOS IQ class
+            Assert.Throws<ManagementException>(() => policy.PopulateBiosIqDynamicPolicy());
+            return;
+        }
+        TestMachine.WithChanged("biqlog.txt", text => text.Replace("\npolicy ", "\n# policy "), _ =>
+        {
+            Assert.Throws<EndOfStreamException>(() => new BiosIqDynamicPolicy(TestMachine.Log).PopulateBiosIqDynamicPolicy());
+        });
+
+        policy.PopulateBiosIqDynamicPolicy();
+        TestMachine.WithChanged("wmi.txt", text => text.Replace("[root\\dcim\\sysman\\iq:BIQLOG]\nName = BIQLOG\n", ""), _ =>
+        {
+            Assert.Throws<ManagementException>(() => policy.SetBiosIqDynamicPolicy());
+        });
+    }
+
+    [Fact]
     public void EspRecordsAreReadAndTamperedFilesSkipped()
     {
         var records = new EspBiosIqTelemetry(TestMachine.Log).OffloadedRecords;

@@ -92,6 +92,10 @@ public class BiosConfigAPI : IBiosConfigAPI
 				setAttribMethod["AttributeValue"] = value.ToString();
 
 				using var result = biosAttributeInterface.InvokeMethod("SetAttribute", setAttribMethod, null);
+				if ((uint)result["Status"] != 0)
+				{
+					throw new DtpException($"SetAttribute failed with status {result["Status"]}");
+				}
 			}
 			catch (ManagementException ex)
 			{

@@ -123,7 +123,7 @@ public partial class A3CallerBattery : IBattery
             throw new DtpException("The buffer was not large enough to store all the data.");
         }
 
-        return regs.W.Ax;
+        return regs.W.Dx;
     }
     private uint GetBatteryInfoArm(BatteryLocation batteryLocation, InfoRequestDataCode reqDataCode, uint buffSize = 32)
     {

@@ -140,6 +140,7 @@ public class BiosIqDynamicPolicy
             catch ( Exception wmiException )
             {
                 _log?.Error( "Failure during BiosIqDynamicPolicy." ).Debug( wmiException );
+                throw;
             }
         }
     }
@@ -219,6 +220,7 @@ public class BiosIqDynamicPolicy
             catch ( Exception wmiException )
             {
                 _log?.Error( "Failure during BiosIqDynamicPolicy." ).Debug( wmiException );
+                throw;
             }
         }
     }

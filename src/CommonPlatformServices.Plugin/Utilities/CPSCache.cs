@@ -41,7 +41,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         internal static T CacheGetOrUpdate<T>(IBattery b, (string, uint) key, Func<(string deviceName, uint designCapacity), object> valueFactory, int expiryInterval = BatteryDataExpiryInterval)
         {
             // Try to return the cached value if it exists and is not expired
-            if (!IsCacheExpired(expiryInterval) && _cacheMapBattery.TryGetValue((key.Item1, key.Item2), out object value))
+            if (!IsCacheExpired(key, expiryInterval) && _cacheMapBattery.TryGetValue((key.Item1, key.Item2), out object value))
             {
                 return (T)value;
             }
@@ -53,18 +53,18 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                 CacheUpdate(b, (key.Item1, key.Item2), v);
             }
 
-            _lastBatteryDataRetrievalTick = Environment.TickCount;
             return v;
         }
 
-        private static bool IsCacheExpired(int expiryInterval)
+        private static bool IsCacheExpired((string, uint) key, int expiryInterval)
         {
-            return (Environment.TickCount - _lastBatteryDataRetrievalTick) >= expiryInterval;
+            return !_lastBatteryDataRetrievalTick.TryGetValue(key, out int tick) || (Environment.TickCount - tick) >= expiryInterval;
         }
 
         internal static void CacheUpdate(IBattery b, (string, uint) key, object value)
         {
             _cacheMapBattery.AddOrUpdate((key.Item1, key.Item2), value, (k, v) => value);
+            _lastBatteryDataRetrievalTick[key] = Environment.TickCount;
         }
 
         public static void Clear(Type ProviderType)
@@ -90,6 +90,6 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         }
 
         public const int BatteryDataExpiryInterval = 1000; // Indicates a maximum 1-second (expired) lifetime of battery data (i.e. current/ERate)
-        private static int _lastBatteryDataRetrievalTick;
+        private static readonly ConcurrentDictionary<(string, uint), int> _lastBatteryDataRetrievalTick = new();
     }
 }

@@ -454,7 +454,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
             if (status != BiosIntfStatus.Success)
             {
-                _log.Debug($"BIOSIntf DACI call failed: {status}");
+                throw new DtpException($"BIOSIntf DACI call failed: {status}");
             }
 
             if (daciData.tokenData.cbRes1 != 0)

@@ -288,7 +288,7 @@ public class OsApiBattery : IBattery
                 deviceVoltage = win32BatteryEnumerable.Where(bat => (bat["Name"] as string) is string name &&
                                                                                     string.Equals(battName, name, StringComparison.OrdinalIgnoreCase))
                                                       .Select(bat => (int)(ulong)bat["DesignVoltage"])
-                                                      .FirstOrDefault();
+                                                      .FirstOrDefault(-1);
                 _log?.Info($"OS API: {nameof(GetDesignVoltage)} : battery design voltage {deviceVoltage}");
             }
 
@@ -570,8 +570,8 @@ public class OsApiBattery : IBattery
             // Estimated Charge remaining mapped from Win32BatteryClass to Real Capacity
             relativeStateOfCharge = (int)win32BatteryEnumerable.Where(bat => (bat["Name"] as string) is string name &&
                                                                                     string.Equals(battName, name, StringComparison.OrdinalIgnoreCase))
-                                                          .Select(bat => (ushort)bat["EstimatedChargeRemaining"])
-                                                          .FirstOrDefault();
+                                                          .Select(bat => (int)(ushort)bat["EstimatedChargeRemaining"])
+                                                          .FirstOrDefault(-1);
             _log?.Info($"OS API: {nameof(GetRelativeStateOfCharge)} : battery estimated charge remaining {relativeStateOfCharge}");
             if (relativeStateOfCharge == -1)
             {
@@ -761,7 +761,7 @@ public class OsApiBattery : IBattery
         catch (Exception ex)
         {
             _log?.Debug("Exception when handling OS API battery voltage " + ex.Message);
-            return batteryVoltage;
+            throw;
         }
     }
 
@@ -788,12 +788,13 @@ public class OsApiBattery : IBattery
             throw new DtpException(@"Cannot reach the ROOT\CIMV2\Win32_Battery");
         }
 
+        var battName = GetDeviceName();
         foreach (var win32BatteryData in batteryEnumerable)
         {
             try
             {
-                var instanceName = win32BatteryData["InstanceName"] as string;
-                if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
+                var name = win32BatteryData["Name"] as string;
+                if (name != null && string.Equals(battName, name, StringComparison.OrdinalIgnoreCase))
                 {
                     return (string)win32BatteryData["Status"];
                 }
