@@ -45,7 +45,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public int GetDeviceIdAndVendorId(int deviceType, bool deviceId = false)
         {
             int instanceNo = 0;
-            int ax = -1;
+            int id = -1;
 
             try
             {
@@ -62,15 +62,15 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
                     if (callRegs.W.Ax == 0xFFFF)
                     {
-                        return ax;
+                        return id;
                     }
                     else if (deviceId)
                     {
-                        ax = callRegs.W.Bx;
+                        id = callRegs.W.Bx;
                     }
                     else
                     {
-                        ax = callRegs.W.Ax;
+                        id = callRegs.W.Ax;
                     }
                 }
             }
@@ -85,7 +85,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public int GetDeviceStatus(int deviceType)
         {
             int instanceNo = 0;
-            int ax = -1;
+            int status = -1;
 
             try
             {
@@ -102,11 +102,11 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
                     if (callRegs.W.Ax == 0xFFFF)
                     {
-                        return ax;
+                        return status;
                     }
                     else
                     {
-                        ax = callRegs.W.Cx;
+                        status = callRegs.W.Cx;
                     }
                 }
             }

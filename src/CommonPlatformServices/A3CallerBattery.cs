@@ -362,9 +362,9 @@ public partial class A3CallerBattery : IBattery
 
         // nullStringIndex is the end of the null-terminated string because reserved indexes are null
         var strLength = _isRunOnArmOS ? regs.W.Cx : regs.W.Ax;
-        var abyte = Encoding.ASCII.GetString(buffer);
+        var bufferString = Encoding.ASCII.GetString(buffer);
         var nullStringIndex = strLength;
-        var nullStrippedString = abyte.Substring(0, nullStringIndex);
+        var nullStrippedString = bufferString.Substring(0, nullStringIndex);
         // The above returns a null terminated string.  The trim is to remove the termination.
         return nullStrippedString.Replace("\0", string.Empty);
     }

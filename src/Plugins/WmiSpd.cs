@@ -48,53 +48,53 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         public byte[] GetData(int baseBlocks, int count)
         {
-            Regs _regs = new Regs();
-            _regs.H.Al = _A3Al;
-            _regs.H.Ah = _SpdAh;
-            _regs.W.Bx = (UInt16)Handle;
-            _regs.D.Ebx = (_regs.D.Ebx << 16);
-            _regs.W.Cx = (UInt16)count;
-            _regs.D.Ecx = (_regs.D.Ecx << 16);
-            _regs.W.Cx = (UInt16)baseBlocks;
-            _regs.H.Bl = (byte)SpdRequest.ReadSpd;
+            Regs regs = new Regs();
+            regs.H.Al = _A3Al;
+            regs.H.Ah = _SpdAh;
+            regs.W.Bx = (UInt16)Handle;
+            regs.D.Ebx = (regs.D.Ebx << 16);
+            regs.W.Cx = (UInt16)count;
+            regs.D.Ecx = (regs.D.Ecx << 16);
+            regs.W.Cx = (UInt16)baseBlocks;
+            regs.H.Bl = (byte)SpdRequest.ReadSpd;
 
-            return SpdReadWrite(ref _regs);
+            return SpdReadWrite(ref regs);
         }
 
         public int GetSize()
         {
-            Regs _regs = new Regs();
-            _regs.H.Al = _A3Al;
-            _regs.H.Ah = _SpdAh;
-            _regs.W.Bx = (UInt16)Handle;
-            _regs.D.Ebx = (_regs.D.Ebx << 16);
-            _regs.H.Bl = (byte)SpdRequest.SpdSize;
-            SpdReadWrite(ref _regs);
-            return _regs.W.Cx;
+            Regs regs = new Regs();
+            regs.H.Al = _A3Al;
+            regs.H.Ah = _SpdAh;
+            regs.W.Bx = (UInt16)Handle;
+            regs.D.Ebx = (regs.D.Ebx << 16);
+            regs.H.Bl = (byte)SpdRequest.SpdSize;
+            SpdReadWrite(ref regs);
+            return regs.W.Cx;
         }
 
         public int GetCustomerUseAreaBase()
         {
-            Regs _regs = new Regs();
-            _regs.H.Al = _A3Al;
-            _regs.H.Ah = _SpdAh;
-            _regs.W.Bx = (UInt16)Handle;
-            _regs.D.Ebx = (_regs.D.Ebx << 16);
-            _regs.H.Bl = (byte)SpdRequest.CustomerUseAreaBase;
-            SpdReadWrite(ref _regs);
-            return _regs.W.Bx;
+            Regs regs = new Regs();
+            regs.H.Al = _A3Al;
+            regs.H.Ah = _SpdAh;
+            regs.W.Bx = (UInt16)Handle;
+            regs.D.Ebx = (regs.D.Ebx << 16);
+            regs.H.Bl = (byte)SpdRequest.CustomerUseAreaBase;
+            SpdReadWrite(ref regs);
+            return regs.W.Bx;
         }
 
         public int GetCustomerUseAreaSize()
         {
-            Regs _regs = new Regs();
-            _regs.H.Al = _A3Al;
-            _regs.H.Ah = _SpdAh;
-            _regs.W.Bx = (UInt16)Handle;
-            _regs.D.Ebx = (_regs.D.Ebx << 16);
-            _regs.H.Bl = (byte)SpdRequest.CustomerUseAreaSize;
-            SpdReadWrite(ref _regs);
-            return _regs.W.Cx;
+            Regs regs = new Regs();
+            regs.H.Al = _A3Al;
+            regs.H.Ah = _SpdAh;
+            regs.W.Bx = (UInt16)Handle;
+            regs.D.Ebx = (regs.D.Ebx << 16);
+            regs.H.Bl = (byte)SpdRequest.CustomerUseAreaSize;
+            SpdReadWrite(ref regs);
+            return regs.W.Cx;
         }
 
         private byte[] SpdReadWrite(ref Regs r)

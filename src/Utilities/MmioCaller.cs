@@ -18,9 +18,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         #region private const 
 
         /// <summary>
-        /// MmioNamesapce for WMI query
+        /// MmioNamespace for WMI query
         /// </summary>
-        public const string MmioNamesapce = "root/dcim/sysman/ecinterface";
+        public const string MmioNamespace = "root/dcim/sysman/ecinterface";
 
         /// <summary>
         /// MmioClass for WMI query
@@ -64,7 +64,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
             try
             {
-                var wmiObjects = new SmarterWmiHelper(MmioNamesapce, MmioClass).Get();
+                var wmiObjects = new SmarterWmiHelper(MmioNamespace, MmioClass).Get();
                 _mmioInstance = wmiObjects?.FirstOrDefault();
                 if (_mmioInstance == null)
                 {

@@ -50,13 +50,13 @@ public class BiosIqDynamicPolicy
     private void HexDumpBuffer( byte[] buffer, uint bufferSize, string message )
     { }
 
-    private uint FlipEndian32( uint inQWord, bool systemIsLittleEndian )
+    private uint FlipEndian32( uint inDWord, bool systemIsLittleEndian )
     {
         if ( !systemIsLittleEndian )
-            return inQWord;
+            return inDWord;
 
         // Flip the endianness of the 32-bit unsigned integer
-        byte[] bytes = BitConverter.GetBytes( inQWord );
+        byte[] bytes = BitConverter.GetBytes( inDWord );
         Array.Reverse( bytes );
         return BitConverter.ToUInt32( bytes, 0 );
     }

@@ -21,7 +21,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
         #endregion
 
-        public bool IsAdminPassworSet(WmiDescriptor wmi)
+        public bool IsAdminPasswordSet(WmiDescriptor wmi)
         {
             var req = new DaCallStandardInterface()
             {

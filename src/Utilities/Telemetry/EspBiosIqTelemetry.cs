@@ -85,9 +85,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                         {
                             var fileTime = DateTime.ParseExact(uefiTime, "yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                            var osCacheFileInfo = new EspOffloadedTelemetry(file.Name, numRecords, content.GetProperty("SystemId").GetString(),
+                            var offloadedTelemetry = new EspOffloadedTelemetry(file.Name, numRecords, content.GetProperty("SystemId").GetString(),
                                 content.GetProperty("ServiceTag").GetString(), fileTime, records);
-                            OffloadedRecords.Add(file.Name, osCacheFileInfo);
+                            OffloadedRecords.Add(file.Name, offloadedTelemetry);
                         }
                         catch (Exception e)
                         {

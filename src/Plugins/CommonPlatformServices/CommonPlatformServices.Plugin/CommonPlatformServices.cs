@@ -387,7 +387,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             if (!string.IsNullOrEmpty(password))
             {
                 PasswordManager passwordManager = new PasswordManager();
-                if (passwordManager.IsAdminPassworSet(wmi))
+                if (passwordManager.IsAdminPasswordSet(wmi))
                 {
                     uint statusCode = passwordManager.VerifyAdminPassword(wmi, password);
                     if (statusCode != 0)

@@ -41,7 +41,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             // prep the rest of the params for ECMMIO
             byte[] battery = new byte[] { (byte)_batteryIndex };
 
-            var blockCount = EcMmioBatteryRequest.SendBattmanRequest(
+            var rawAnalytics = EcMmioBatteryRequest.SendBattmanRequest(
                 _caller,
                 [.. battery,
                     .. BitConverter.GetBytes((ushort)EcRamAccessBattery.ToBatteryRawAnalyticsByBlockArg(_batteryIndex, cmdIndex)),
@@ -49,7 +49,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                 ]
             ).Data.Data[1..];
 
-            uint numOfBlock = GetNumberOfDataBlock(blockCount);
+            uint numOfBlock = GetNumberOfDataBlock(rawAnalytics);
             if (numOfBlock == 0)
             {
                 throw new DtpException("Unable to calculate the number of data block");
@@ -65,10 +65,10 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
                     ]
                 ).Data.Data[1..];
 
-                blockCount = [.. blockCount, .. data];
+                rawAnalytics = [.. rawAnalytics, .. data];
                 cmdIndex++;
             }
-            return blockCount;
+            return rawAnalytics;
         }
 
         public int GetCurrent() =>

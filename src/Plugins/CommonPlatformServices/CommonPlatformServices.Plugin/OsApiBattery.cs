@@ -152,15 +152,15 @@ public class OsApiBattery : IBattery
         var cycleCount = 0;
         try
         {
-            using var cycledEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryCycleCountClass);
-            if (cycledEnumerable != null)
+            using var cycleCountEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryCycleCountClass);
+            if (cycleCountEnumerable != null)
             {
-                foreach (ManagementObject cycled in cycledEnumerable)
+                foreach (ManagementObject cycleCountData in cycleCountEnumerable)
                 {
-                    var instanceName = cycled["InstanceName"] as string;
+                    var instanceName = cycleCountData["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        cycleCount = (int)(uint)cycled["CycleCount"];
+                        cycleCount = (int)(uint)cycleCountData["CycleCount"];
                         _log?.Info($"OS API: {nameof(GetCycleCount)} : battery cycle count {cycleCount}");
                         break;
                     }
@@ -188,22 +188,22 @@ public class OsApiBattery : IBattery
     {
         int? GetDesignCapacity()
         {
-            using var esp = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStaticDataClass)
+            using var staticDataEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStaticDataClass)
                 ?? throw new DtpException(@"Cannot reach the ROOT\WMI\BatteryStaticData");
 
-            foreach (var esm in esp)
+            foreach (var staticData in staticDataEnumerable)
             {
                 try
                 {
-                    var instanceName = esm["InstanceName"] as string;
+                    var instanceName = staticData["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return (int)(uint)esm["DesignedCapacity"];
+                        return (int)(uint)staticData["DesignedCapacity"];
                     }
                 }
                 catch (Exception ex)
                 {
-                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {esm.Path.ToString() ?? "(unknown)"})")
+                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {staticData.Path.ToString() ?? "(unknown)"})")
                          .Debug(ex);
                 }
             }
@@ -370,22 +370,22 @@ public class OsApiBattery : IBattery
     {
         int? GetFullChargeCapacity()
         {
-            using var eeteps = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryFCCapacityClass)
+            using var fullChargedCapacityEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryFCCapacityClass)
                 ?? throw new DtpException(@"Cannot reach the ROOT\WMI\BatteryFullChargedCapacity");
 
-            foreach (var eeten in eeteps)
+            foreach (var fullChargedCapacity in fullChargedCapacityEnumerable)
             {
                 try
                 {
-                    var instanceName = eeten["InstanceName"] as string;
+                    var instanceName = fullChargedCapacity["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return (int)(uint)eeten["FullChargedCapacity"];
+                        return (int)(uint)fullChargedCapacity["FullChargedCapacity"];
                     }
                 }
                 catch (Exception ex)
                 {
-                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {eeten.Path.ToString() ?? "(unknown)"})" )
+                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {fullChargedCapacity.Path.ToString() ?? "(unknown)"})" )
                          .Debug(ex);
                 }
             }
@@ -483,7 +483,7 @@ public class OsApiBattery : IBattery
     /// <returns>manufacturer name</returns>
     public string GetManufacturerName()
     {
-        var manuafacturerName = string.Empty;
+        var manufacturerName = string.Empty;
         try
         {
             using var batteryEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStaticDataClass);
@@ -494,19 +494,19 @@ public class OsApiBattery : IBattery
                     var instanceName = batt["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        manuafacturerName = batt["ManufactureName"] as string;
-                        _log?.Info("OS API: GetManufacturerName : battery manufacturer name " + manuafacturerName);
+                        manufacturerName = batt["ManufactureName"] as string;
+                        _log?.Info("OS API: GetManufacturerName : battery manufacturer name " + manufacturerName);
                         break;
                     }
                 }
             }
 
-            return manuafacturerName!;
+            return manufacturerName!;
         }
         catch (Exception ex)
         {
             _log?.Debug("Exception when handling OS API battery manufacturer name " + ex.Message);
-            return manuafacturerName!;
+            return manufacturerName!;
         }
     }
 
@@ -600,22 +600,22 @@ public class OsApiBattery : IBattery
     {
         int? GetRemainingCapacity()
         {
-            using var ekv = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStatusClass)
+            using var batteryStatusEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStatusClass)
                 ?? throw new DtpException(@"Cannot reach the ROOT\WMI\BatteryStatus");
 
-            foreach (var ekn in ekv)
+            foreach (var batteryStatus in batteryStatusEnumerable)
             {
                 try
                 {
-                    var instanceName = ekn["InstanceName"] as string;
+                    var instanceName = batteryStatus["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return (int)(uint)ekn["RemainingCapacity"];
+                        return (int)(uint)batteryStatus["RemainingCapacity"];
                     }
                 }
                 catch (Exception ex)
                 {
-                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {ekn.Path.ToString() ?? "(unknown)"})" )
+                    _log?.Info($"Cannot retrieve a property for battery {BatteryInstanceId} (WMI path is {batteryStatus.Path.ToString() ?? "(unknown)"})" )
                          .Debug(ex);
                 }
             }
@@ -683,19 +683,19 @@ public class OsApiBattery : IBattery
             throw new DtpException($@"Cannot reach {RootWmiNamespace}\{BatteryStaticDataClass}");
         }
         const string What = "Battery Serial Number";
-        foreach (var esm in staticDataEnumerable)
+        foreach (var staticData in staticDataEnumerable)
         {
             try
             {
-                var instanceName = esm["InstanceName"] as string;
+                var instanceName = staticData["InstanceName"] as string;
                 if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Convert.ToInt32(esm["SerialNumber"], CultureInfo.InvariantCulture);
+                    return Convert.ToInt32(staticData["SerialNumber"], CultureInfo.InvariantCulture);
                 }
             }
             catch (Exception ex)
             {
-                _log?.Info($"Exception when handling OS API - {What}. WMI path is {esm.Path.ToString() ?? "(unknown)"}.")
+                _log?.Info($"Exception when handling OS API - {What}. WMI path is {staticData.Path.ToString() ?? "(unknown)"}.")
                      .Debug(ex);
             }
         }
@@ -738,15 +738,15 @@ public class OsApiBattery : IBattery
         var batteryVoltage = -1;
         try
         {
-            using var nEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStatusClass);
-            if (nEnumerable != null)
+            using var batteryStatusEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStatusClass);
+            if (batteryStatusEnumerable != null)
             {
-                foreach (var n in nEnumerable)
+                foreach (var batteryStatus in batteryStatusEnumerable)
                 {
-                    var instanceName = n["InstanceName"] as string;
+                    var instanceName = batteryStatus["InstanceName"] as string;
                     if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        batteryVoltage = (int)(uint)n["Voltage"];
+                        batteryVoltage = (int)(uint)batteryStatus["Voltage"];
                         _log?.Info($"OS API: {nameof(GetVoltage)} : battery voltage {batteryVoltage}");
                         break;
                     }
@@ -988,19 +988,19 @@ public class OsApiBattery : IBattery
             ?? throw new DtpException(@"Cannot reach the ROOT\WMI\BatteryStatus");
 
         const string What = "Battery Charge Rate in mW";
-        foreach (var esp in batteryStatusEnumerable)
+        foreach (var batteryStatus in batteryStatusEnumerable)
         {
             try
             {
-                var instanceName = esp["InstanceName"] as string;
+                var instanceName = batteryStatus["InstanceName"] as string;
                 if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return (int)esp["ChargeRate"];
+                    return (int)batteryStatus["ChargeRate"];
                 }
             }
             catch (Exception ex)
             {
-                _log?.Info($"Exception when handling OS API - {What}. WMI path is {esp.Path.ToString() ?? "(unknown)"}.")
+                _log?.Info($"Exception when handling OS API - {What}. WMI path is {batteryStatus.Path.ToString() ?? "(unknown)"}.")
                      .Debug(ex);
             }
         }
@@ -1018,19 +1018,19 @@ public class OsApiBattery : IBattery
             ?? throw new DtpException(@"Cannot reach the ROOT\WMI\BatteryStatus");
 
         const string What = "Battery Discharge Rate in mW";
-        foreach (var esp in batteryStatusEnumerable)
+        foreach (var batteryStatus in batteryStatusEnumerable)
         {
             try
             {
-                var instanceName = esp["InstanceName"] as string;
+                var instanceName = batteryStatus["InstanceName"] as string;
                 if (instanceName != null && string.Equals(BatteryInstanceId, instanceName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return (int)esp["DischargeRate"];
+                    return (int)batteryStatus["DischargeRate"];
                 }
             }
             catch (Exception ex)
             {
-                _log?.Info($"Exception when handling OS API - {What}. WMI path is {esp.Path.ToString() ?? "(unknown)"}.")
+                _log?.Info($"Exception when handling OS API - {What}. WMI path is {batteryStatus.Path.ToString() ?? "(unknown)"}.")
                      .Debug(ex);
             }
         }

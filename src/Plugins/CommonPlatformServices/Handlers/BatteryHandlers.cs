@@ -56,21 +56,21 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                 {
                     if (battery != BatteryLocation.Unknow)
                     {
-                        Regs _regs = new Regs();
-                        _regs.H.Al = (byte)0xA3;
-                        _regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
-                        _regs.H.Bl = (byte)battery;
-                        _regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
-                        _regs.D.Ecx = buffSize;
+                        Regs regs = new Regs();
+                        regs.H.Al = (byte)0xA3;
+                        regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
+                        regs.H.Bl = (byte)battery;
+                        regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
+                        regs.D.Ecx = buffSize;
 
-                        ((IA3Caller)RetrieverInstance).SendA3WithRetBuff(ref _regs, buffSize);
+                        ((IA3Caller)RetrieverInstance).SendA3WithRetBuff(ref regs, buffSize);
 
-                        if (_regs.W.Ax == 0xFFFE)
+                        if (regs.W.Ax == 0xFFFE)
                         {
                             throw new DtpException("The buffer was not large enough to store all the data.");
                         }
 
-                        if (_regs.W.Ax != 0xFFFF)
+                        if (regs.W.Ax != 0xFFFF)
                         {
                             EcRamAccessBattery.BatteryIndexLUT.TryGetValue(battery, out uint index);
                             batteries.Add(new BatteryProxy(index, battery, null, _methodsSet, handler, _log));
@@ -110,21 +110,21 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             {
                 if (battery != BatteryLocation.Unknow)
                 {
-                    Regs _regs = new Regs();
-                    _regs.H.Al = (byte)0xA3;
-                    _regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
-                    _regs.H.Bl = (byte)battery;
-                    _regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
-                    _regs.D.Ecx = buffSize;
+                    Regs regs = new Regs();
+                    regs.H.Al = (byte)0xA3;
+                    regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
+                    regs.H.Bl = (byte)battery;
+                    regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
+                    regs.D.Ecx = buffSize;
 
-                    ((IA3Caller)RetrieverInstance).SendA3WithRetBuff(ref _regs, buffSize);
+                    ((IA3Caller)RetrieverInstance).SendA3WithRetBuff(ref regs, buffSize);
 
-                    if (_regs.W.Ax == 0xFFFE)
+                    if (regs.W.Ax == 0xFFFE)
                     {
                         throw new DtpException("The buffer was not large enough to store all the data.");
                     }
 
-                    if (_regs.W.Ax != 0xFFFF && _regs.W.Ax != 0x21A3)
+                    if (regs.W.Ax != 0xFFFF && regs.W.Ax != 0x21A3)
                     {
                         EcRamAccessBattery.BatteryIndexLUT.TryGetValue(battery, out uint index);
                         batteries.Add(new BatteryProxy(index, battery, null, _methodsSet, handler, _log));
@@ -169,7 +169,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                     try
                     {
                         // if there's no data, the call will throw an exception
-                        EcRamAccessBattery test = new(_methodsSet.EcRamAccessor, index, 0);
+                        _ = new EcRamAccessBattery(_methodsSet.EcRamAccessor, index, BatteryLocation.Unknow);
 
                         // if the above call didn't fail, we return a new BatteryProxy to the
                         // caller, who will add it to the new device instance to return
@@ -278,13 +278,13 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         /// <returns></returns>
         public override List<Object> GetInstances(LinkedListNode<BaseDataRetrieveRequestHandler> handler)
         {
-            IMmioCaller m = RetrieverInstance as IMmioCaller;
+            IMmioCaller mmioCaller = RetrieverInstance as IMmioCaller;
             var batteries = new List<Object>();
 
             // try the battery install check method first. this information is available only from BIOS3.0 or later.
             try
             {
-                MmioBuffer batteryInstallCheckResponse = EcMmioBatteryRequest.SendBatteryInstallCheckRequest(m);
+                MmioBuffer batteryInstallCheckResponse = EcMmioBatteryRequest.SendBatteryInstallCheckRequest(mmioCaller);
                 if (EcMmioBatteryHelper.GetPrimaryInstallCheck(batteryInstallCheckResponse.Data.Data))
                 {
                     batteries.Add(new BatteryProxy(1, BatteryLocation.Primary, null, _methodsSet, handler, _log));
@@ -313,7 +313,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             var newBatteries = new List<Object>();
             try
             {
-                EcMmioBatteryRequest.SendBatteryNumericDataRequest(m, new byte[] { 1 });
+                EcMmioBatteryRequest.SendBatteryNumericDataRequest(mmioCaller, new byte[] { 1 });
                 newBatteries.Add(new BatteryProxy(1, BatteryLocation.Primary, null, _methodsSet, handler, _log));
             }
             catch
@@ -323,7 +323,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
             try
             {
-                EcMmioBatteryRequest.SendBatteryNumericDataRequest(m, new byte[] { 2 });
+                EcMmioBatteryRequest.SendBatteryNumericDataRequest(mmioCaller, new byte[] { 2 });
                 newBatteries.Add(new BatteryProxy(2, BatteryLocation.Secondary, null, _methodsSet, handler, _log));
             }
             catch
