@@ -85,29 +85,29 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public ushort RetrievePanelId()
         {
             // LCD Get Panel ID
-            return SendA3Call(0x00);
+            return SendA3Call(_RetrievePanelId);
         }
 
         public ushort RetrieveMaxLcdBrightnessLevel()
         {
-            return SendA3Call(0x02);
+            return SendA3Call(_RetrieveMaxLcdBrightnessLevel);
         }
 
         public ushort RetrieveLcdCurrentBrightnessLevel()
         {
-            return SendA3Call(0x03);
+            return SendA3Call(_RetrieveLcdCurrentBrightnessLevel);
         }
 
         public void SetLcdCurrentBrightnessLevel(ushort brightnessLevel)
         {
 
-            SendA3Call(0x04, brightnessLevel);
+            SendA3Call(_SetLcdCurrentBrightnessLevel, brightnessLevel);
         }
 
         public LidSwitchState GetLcdLidCurrentState()
         {
 
-            return (LidSwitchState)SendA3Call(0x05);
+            return (LidSwitchState)SendA3Call(_LcdLidCurrentState);
 
         }
 
@@ -124,14 +124,14 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public InverterLampStatus ReadInverterLampStatus()
         {
 
-            return (InverterLampStatus)SendA3Call(0x08);
+            return (InverterLampStatus)SendA3Call(_RetrieveInverterLampStatus);
 
         }
 
         public InverterType ReadInverterType()
         {
 
-            return (InverterType)SendA3Call(0x09);
+            return (InverterType)SendA3Call(_ReadInverterType);
 
         }
 

@@ -25,7 +25,7 @@ public class A3CallerAdaptor : IAdaptor
 
     public ushort GetId()
     {
-        var retVal = _caller.SendA3CmdRetVal(0x24, 0x00, 0x00);
+        var retVal = _caller.SendA3CmdRetVal(0x24, 0x00, (byte)InfoRequestDataCode.AdaptorId);
 
         if (retVal == 0xffff)
         {
@@ -42,7 +42,7 @@ public class A3CallerAdaptor : IAdaptor
 
     public ushort GetDesignPower()
     {
-        var retVal = _caller.SendA3CmdRetVal(0x24, 0x00, 0x03);
+        var retVal = _caller.SendA3CmdRetVal(0x24, 0x00, (byte)InfoRequestDataCode.DesignPower);
 
         if (retVal == 0xffff)
         {

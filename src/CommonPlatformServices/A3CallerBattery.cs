@@ -125,7 +125,7 @@ public partial class A3CallerBattery : IBattery
 
         return regs.W.Dx;
     }
-    private uint GetBatteryInfoArm(BatteryLocation batteryLocation, InfoRequestDataCode reqDataCode, uint buffSize = 32)
+    private uint GetBatteryInfoArm(BatteryLocation batteryLocation, InfoRequestDataCode reqDataCode, uint buffSize = _buffSize)
     {
         // Windows/Arm64 Based
         Regs regs = new Regs();
@@ -331,12 +331,12 @@ public partial class A3CallerBattery : IBattery
     // named 'reqDataCode' to specify which data code is requested.
     // This refactoring removes duplicates and makes it easier to use and maintain.
     private string GetBatteryString(BatteryLocation batteryLocation, StringRequestDataCode reqDataCode,
-        uint buffSize = 32)
+        uint buffSize = _buffSize)
     {
         // For arm based devices, manufacturer name only works for proprietary batteries which is the main battery slot. So, if the battery location coming here is secondary, we are forcing it to always read from main battery location.
         if (_isRunOnArmOS)
         {
-            batteryLocation = (BatteryLocation)0x1;
+            batteryLocation = BatteryLocation.Primary;
         }
         var regs = new Regs();
         regs.H.Al = 0xa3;

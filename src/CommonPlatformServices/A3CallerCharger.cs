@@ -17,7 +17,7 @@ public sealed class A3CallerCharger : ICharger
 
     public BitArray GetStatus()
     {
-        var retVal = _caller.SendA3CmdRetVal(0x22, 0x13, 0);
+        var retVal = _caller.SendA3CmdRetVal((byte)InfoSource.ChargerInfo, (byte)RequestedDataCodeCharger.SmartBatteryChargerStatusCommand, 0);
 
         if (retVal == ushort.MaxValue)
         {
@@ -34,7 +34,7 @@ public sealed class A3CallerCharger : ICharger
     /// <returns></returns>
     private (ushort AX, ushort BX) GetAdaptorInfo(RequestedDataCodeAdaptor request)
     {
-        var (AX, BX) = _caller.SendA3CmdRetAxBxVal(0x24, 0x00, (byte)request);
+        var (AX, BX) = _caller.SendA3CmdRetAxBxVal((byte)InfoSource.AdaptorInfo, 0x00, (byte)request);
         if (AX == 0xffff)
         {
             throw new DtpException("GetAdaptorInfo: A3 error occurred.");

@@ -123,7 +123,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                         var hashValue = sha256.ComputeHash(outbuf).ToArray();
 
                         // Validate size of computed hash
-                        if (hashValue.Length > 32) throw new DtpException("Generated hash is too large, expected 32 bytes (256 bit)");
+                        if (hashValue.Length > MmioBuffer.DigestSize) throw new DtpException("Generated hash is too large, expected 32 bytes (256 bit)");
 
                         //Validate computed digest vs the one provided in MMIO response buffer
                         if (!hashValue.SequenceEqual(responseBuffer.Digest))

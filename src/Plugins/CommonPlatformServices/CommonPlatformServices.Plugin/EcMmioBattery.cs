@@ -73,76 +73,76 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         public int GetCurrent() =>
             CacheGetOrUpdate<short>(this, (nameof(GetCurrent), _batteryIndex),
-                (key) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCurrent), 1000);
+                (key) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCurrent), BatteryDataExpiryInterval);
 
         public int GetCycleCount() =>
             CacheGetOrUpdate<ushort>(this, (nameof(GetCycleCount), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCycle), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCycle), BatteryDataExpiryInterval);
 
         public int GetDesignCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetDesignCapacity), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetDesignCapacity), 1000),
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetDesignCapacity), BatteryDataExpiryInterval),
             GetDesignVoltage()
         );
 
         public int GetDesignVoltage() =>
             CacheGetOrUpdate<ushort>(this, (nameof(GetDesignVoltage), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetDesignVoltage), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetDesignVoltage), BatteryDataExpiryInterval);
 
         public string GetDeviceChemistry() =>
             CacheGetOrUpdate<string>(this, (nameof(GetDeviceChemistry), _batteryIndex),
-                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetChemistryString), 1000);
+                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetChemistryString), BatteryDataExpiryInterval);
 
         public string GetDeviceName() =>
             CacheGetOrUpdate<string>(this, (nameof(GetDeviceName), _batteryIndex),
-                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetModelString), 1000);
+                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetModelString), BatteryDataExpiryInterval);
 
         public string GetEppid() =>
             CacheGetOrUpdate<string>(this, (nameof(GetEppid), _batteryIndex),
-                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetPpidString), 1000);
+                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetPpidString), BatteryDataExpiryInterval);
 
         public int GetFullChargeCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetFullChargeCapacity), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetFullyCapacity), 1000),
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetFullyCapacity), BatteryDataExpiryInterval),
             GetDesignVoltage()
         );
 
         public DateTime GetManufactureDate() =>
             CacheGetOrUpdate<DateTime>(this, (nameof(GetManufactureDate), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetManufactureDate), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetManufactureDate), BatteryDataExpiryInterval);
         public uint GetManufacturerAccess() =>
            CacheGetOrUpdate<ushort>(this, (nameof(GetManufacturerAccess), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetManufacturingAccess), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetManufacturingAccess), BatteryDataExpiryInterval);
 
         public string GetManufacturerName() =>
             CacheGetOrUpdate<string>(this, (nameof(GetManufacturerName), _batteryIndex),
-                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetManufacturerString), 1000);
+                (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetManufacturerString), BatteryDataExpiryInterval);
 
         public int GetRemainingCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetRemainingCapacity), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCapacity), 1000),
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCapacity), BatteryDataExpiryInterval),
             GetDesignVoltage()
         );
 
         public int GetRelativeStateOfCharge() =>
             CacheGetOrUpdate<byte>(this, (nameof(GetRelativeStateOfCharge), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetRSOC), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetRSOC), BatteryDataExpiryInterval);
 
         public int GetSerialNumber() =>
             CacheGetOrUpdate<ushort>(this, (nameof(GetSerialNumber), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetSerialNumber), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetSerialNumber), BatteryDataExpiryInterval);
         public int GetTemperature() =>
             CacheGetOrUpdate<int>(this, (nameof(GetTemperature), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetTemperature), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetTemperature), BatteryDataExpiryInterval);
         public int GetVoltage() =>
             CacheGetOrUpdate<short>(this, (nameof(GetVoltage), _batteryIndex),
-                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetVoltage), 1000);
+                (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetVoltage), BatteryDataExpiryInterval);
 
         #region BatteryCache
 

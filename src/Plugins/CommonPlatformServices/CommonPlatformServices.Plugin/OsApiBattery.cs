@@ -927,13 +927,13 @@ public class OsApiBattery : IBattery
     /// <exception cref="DtpException">Thrown if the data is inaccessible or if the specific battery instance cannot be found or queried.</exception>
     public bool IsPortableBatteryActive()
     {
-        using var staticDataEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, "BatteryStaticData");
+        using var staticDataEnumerable = _osApiCaller?.MakeOsWmiQuery(RootWmiNamespace, BatteryStaticDataClass);
         if (staticDataEnumerable == null)
         {
             throw new DtpException($@"Cannot reach {RootWmiNamespace}\{BatteryStaticDataClass}");
         }
 
-        using var portableBatteryEnumerable = _osApiCaller?.MakeOsWmiQuery(RootCimv2Namespace, "Win32_PortableBattery");
+        using var portableBatteryEnumerable = _osApiCaller?.MakeOsWmiQuery(RootCimv2Namespace, Win32PortableBatteryClass);
         if (portableBatteryEnumerable == null)
         {
             throw new DtpException($@"Cannot reach {RootCimv2Namespace}\{Win32PortableBatteryClass}");

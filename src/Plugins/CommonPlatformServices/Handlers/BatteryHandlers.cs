@@ -240,7 +240,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                             String instanceName = item["InstanceName"] as String;
                             if ((instanceName != null) && !(instanceName.Equals("")))
                             {
-                                batteries.Add(new BatteryProxy(0, 0, instanceName, _methodsSet, handler, _log));
+                                batteries.Add(new BatteryProxy(0, BatteryLocation.Unknow, instanceName, _methodsSet, handler, _log));
                                 continue;
                             }
                         }
