@@ -30,7 +30,6 @@ public class BiosConfigAPI : IBiosConfigAPI
 
 	public List<string> GetBiosAttributeNames()
 	{
-		List<string> getBiosAttributeNames;
 		using var enumEnum = DoManagementQuery($"SELECT {nameof(BaseAttribute.AttributeName)} FROM {EnumerationClassPath}");
 		using var intEnum = DoManagementQuery($"SELECT {nameof(BaseAttribute.AttributeName)} FROM {IntegerClassPath}");
 		using var strEnum = DoManagementQuery($"SELECT {nameof(BaseAttribute.AttributeName)} FROM {StringClassPath}");
@@ -44,8 +43,7 @@ public class BiosConfigAPI : IBiosConfigAPI
 			attributeNames.Add(attribute[nameof(BaseAttribute.AttributeName)].ToString()!);
 		}
 
-		getBiosAttributeNames = attributeNames;
-		return getBiosAttributeNames;
+		return attributeNames;
 	}
 	
 	public IBiosAttribute GetBiosAttribute(string attributeName)

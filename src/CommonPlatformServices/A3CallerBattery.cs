@@ -108,7 +108,7 @@ public partial class A3CallerBattery : IBattery
         regs.H.Bl = (byte)batteryLocation;
         regs.H.Bh = (byte)reqDataCode;
         regs.D.Ecx = _buffSize;
-        var buffer = _caller.SendA3WithRetBuff(ref regs, _buffSize);
+        _ = _caller.SendA3WithRetBuff(ref regs, _buffSize);
 
         if (regs.W.Ax == 0xffff && reqDataCode.Equals(InfoRequestDataCode.BatteryMode))
         {
@@ -134,7 +134,7 @@ public partial class A3CallerBattery : IBattery
         regs.H.Bl = (byte)batteryLocation;
         regs.H.Bh = (byte)reqDataCode;
         regs.D.Ecx = buffSize;
-        var buffer = _caller.SendA3WithRetBuff(ref regs, buffSize);
+        _ = _caller.SendA3WithRetBuff(ref regs, buffSize);
 
         if (regs.W.Ax == 0xffff)
         {
@@ -247,8 +247,7 @@ public partial class A3CallerBattery : IBattery
         var year = ((rawDate & 0xfe00) >> 9) + 1980;
         var month = (rawDate & 0x01e0) >> 5;
         var day = rawDate & 0x001f;
-        DateTime date = new DateTime(year, month, day);
-        return date;
+        return new DateTime(year, month, day);
     }
 
     public BitArray GetMode()
@@ -361,9 +360,8 @@ public partial class A3CallerBattery : IBattery
         }
 
         // nullStringIndex is the end of the null-terminated string because reserved indexes are null
-        var strLength = _isRunOnArmOS ? regs.W.Cx : regs.W.Ax;
+        var nullStringIndex = _isRunOnArmOS ? regs.W.Cx : regs.W.Ax;
         var bufferString = Encoding.ASCII.GetString(buffer);
-        var nullStringIndex = strLength;
         var nullStrippedString = bufferString.Substring(0, nullStringIndex);
         // The above returns a null terminated string.  The trim is to remove the termination.
         return nullStrippedString.Replace("\0", string.Empty);

@@ -125,7 +125,7 @@ public class A3CallerBiosLog : IBiosLog
 
                 if ((regs.W.Ax == 0x0000) && pwrEvent)
                 {
-                    codes.Add((UInt16)regs.H.Cl);
+                    codes.Add(regs.H.Cl);
                 }
                 else
                 {
@@ -154,7 +154,7 @@ public class A3CallerBiosLog : IBiosLog
             var regs = new Regs();
             regs.H.Al = 0xA3;
             regs.H.Ah = 0x53;
-            regs.H.Bl = (byte)0x00;/*Set Mode*/
+            regs.H.Bl = 0x00;/*Set Mode*/
             regs.D.Ecx = 16;
             regs.W.Cx = setCode;
             regs.H.Bh = (byte)index;

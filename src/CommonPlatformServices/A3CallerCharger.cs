@@ -89,8 +89,7 @@ public sealed class A3CallerCharger : ICharger
         var year = ((rawDate & 0xfe00) >> 9) + 1980;
         var month = (rawDate & 0x01e0) >> 5;
         var day = rawDate & 0x001f;
-        var date = new DateTime(year, month, day);
-        return date;
+        return new DateTime(year, month, day);
     }
 
     public int GetSerialNumber()

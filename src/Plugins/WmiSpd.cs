@@ -107,26 +107,26 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             }
             else if (error == SpdError.Nonspecific)
             {
-                throw new DtpException($"{"GetData"}: Nonspecific error occurred while performing specified function ({error})");
+                throw new DtpException($"{nameof(GetData)}: Nonspecific error occurred while performing specified function ({error})");
             }
             else if (error == SpdError.WriteRequestedProtectedArea)
             {
-                throw new ArgumentException($"{"GetData"}: Write was requested to protected area ({error})");
+                throw new ArgumentException($"{nameof(GetData)}: Write was requested to protected area ({error})");
             }
             else if (error == SpdError.InvalidHandle)
             {
-                throw new ArgumentException($"{"GetData"}: Invalid Type 17 Memory Device handle specified ({error})");
+                throw new ArgumentException($"{nameof(GetData)}: Invalid Type 17 Memory Device handle specified ({error})");
             }
             else if (error == SpdError.RequestOutsideSpdRange)
             {
-                throw new ArgumentException($"{"GetData"}: Request is outside of SPD range ({error})");
+                throw new ArgumentException($"{nameof(GetData)}: Request is outside of SPD range ({error})");
             }
             else if (error == SpdError.NoSpd)
             {
-                throw new DtpException($"{"GetData"}: There is no SPD (example: soldered down memory) ({error})");
+                throw new DtpException($"{nameof(GetData)}: There is no SPD (example: soldered down memory) ({error})");
             }
 
-            throw new DtpException($"{"GetData"}: Unknown error occurred while performing specified function ({error})");
+            throw new DtpException($"{nameof(GetData)}: Unknown error occurred while performing specified function ({error})");
         }
     }
 }

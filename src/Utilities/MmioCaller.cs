@@ -120,7 +120,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                     using (var sha256 = SHA256.Create())
                     {
                         var outbuf = responseBuffer.Header.GetBytes().Concat(responseBuffer.Data.GetBytes()).ToArray();
-                        var hashValue = sha256.ComputeHash(outbuf).ToArray();
+                        var hashValue = sha256.ComputeHash(outbuf);
 
                         // Validate size of computed hash
                         if (hashValue.Length > MmioBuffer.DigestSize) throw new DtpException("Generated hash is too large, expected 32 bytes (256 bit)");

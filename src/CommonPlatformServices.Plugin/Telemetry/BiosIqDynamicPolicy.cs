@@ -90,9 +90,7 @@ public class BiosIqDynamicPolicy
             bw.Write( ( byte ) policy.NamespaceId );
         }
 
-        var q = _extraPolicyData[ 0 ] != null; // cheesy - because there are no values[0]'s
-
-        if ( q )
+        if ( _extraPolicyData[ 0 ] != null ) // cheesy - because there are no values[0]'s
         {
             var n = _extraPolicyData.Length;
             for ( uint i = 0; i < n; i++ )

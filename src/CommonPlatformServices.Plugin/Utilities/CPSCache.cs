@@ -12,15 +12,15 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
         internal static T CacheGetOrAdd<T>(this IFan f, (string, int, FanState?) key, Func<(string name, int index, FanState? state), object> valueFactory)
         {
-            if (_cacheMapFan.TryGetValue((key.Item1, key.Item2, key.Item3), out object value))
+            if (_cacheMapFan.TryGetValue(key, out object value))
             {
                 return (T)value;
             }
 
-            T v = (T)valueFactory((key.Item1, key.Item2, key.Item3));
+            T v = (T)valueFactory(key);
             if (v != null)
             {
-                _cacheMapFan.TryAdd((key.Item1, key.Item2, key.Item3), v);
+                _cacheMapFan.TryAdd(key, v);
             }
             return v;
         }
@@ -41,16 +41,16 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         internal static T CacheGetOrUpdate<T>(IBattery b, (string, uint) key, Func<(string deviceName, uint designCapacity), object> valueFactory, int expiryInterval = BatteryDataExpiryInterval)
         {
             // Try to return the cached value if it exists and is not expired
-            if (!IsCacheExpired(key, expiryInterval) && _cacheMapBattery.TryGetValue((key.Item1, key.Item2), out object value))
+            if (!IsCacheExpired(key, expiryInterval) && _cacheMapBattery.TryGetValue(key, out object value))
             {
                 return (T)value;
             }
 
             // Generate a new value using the factory function and cache as needed
-            T v = (T)valueFactory((key.Item1, key.Item2));
+            T v = (T)valueFactory(key);
             if (v != null)
             {
-                CacheUpdate(b, (key.Item1, key.Item2), v);
+                CacheUpdate(b, key, v);
             }
 
             return v;
@@ -63,7 +63,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
 
         internal static void CacheUpdate(IBattery b, (string, uint) key, object value)
         {
-            _cacheMapBattery.AddOrUpdate((key.Item1, key.Item2), value, (k, v) => value);
+            _cacheMapBattery.AddOrUpdate(key, value, (k, v) => value);
             _lastBatteryDataRetrievalTick[key] = Environment.TickCount;
         }
 

@@ -38,8 +38,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             }
             else
             {
-                var smiInterfaceError = "A3SwSmi will be evaluated as not supported since swSmiCaller is null";
-                log.Error(smiInterfaceError);
+                log.Error("A3SwSmi will be evaluated as not supported since swSmiCaller is null");
             }
 
             IsRunOnArmOS = CheckIfArmOSArchitecture();
@@ -164,7 +163,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         /// </summary>
         private static bool IsMsrSupported()
         {
-            return IsRunOnArmOS ? false : true;
+            return !IsRunOnArmOS;
         }
 
         /// <summary>
@@ -172,7 +171,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         /// </summary>
         private static bool IsCpuMmioSupported()
         {
-            return IsRunOnArmOS ? false : true;
+            return !IsRunOnArmOS;
         }
 
         /// <summary>
@@ -181,8 +180,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         /// <returns> bool flag whether OS is ARM or not</returns>
         private bool CheckIfArmOSArchitecture()
         {
-            bool os = (OSArchitecture.GetOSArchitecture() == Architecture.Arm64) ? true : false;
-            return os;
+            return OSArchitecture.GetOSArchitecture() == Architecture.Arm64;
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                         }
 
                         var records = new List<string>();
-                        for (var i = 0; i < (long)numRecords; i++)
+                        for (var i = 0; i < numRecords; i++)
                         {
                             records.Add(telemetryRecords[i].ToString());
                         }

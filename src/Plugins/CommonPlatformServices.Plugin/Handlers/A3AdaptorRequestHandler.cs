@@ -27,10 +27,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
         public override List<Object> GetInstances(LinkedListNode<BaseDataRetrieveRequestHandler> handler)
         {
             // it's literally the entire point of this to make an adaptor, because this successor only exists for AdaptorProxy
-            List<Object> ret = new List<Object>() { new AdaptorProxy(_methodsSet, handler) };
-
             // return it as a list, so callers can iterate over it happily.
-            return ret;
+            return new List<Object>() { new AdaptorProxy(_methodsSet, handler) };
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         public EcMmioBattery(BatteryLocation location, IMmioCaller ecMmioCaller, IDtpLog log)
         {
             _caller = ecMmioCaller;
-            _batteryIndex = (uint)(BatteryIndexLUT.ContainsKey(location) ? BatteryIndexLUT[location] : 255u);
+            _batteryIndex = BatteryIndexLUT.ContainsKey(location) ? BatteryIndexLUT[location] : 255u;
             BatteryLocation = location;
             _log = log;
         }
@@ -79,7 +79,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             CacheGetOrUpdate<ushort>(this, (nameof(GetCycleCount), _batteryIndex),
                 (_) => GetAndUpdateCacheNumeric(EcMmioBatteryHelper.GetCycle), BatteryDataExpiryInterval);
 
-        public int GetDesignCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
+        public int GetDesignCapacity(CapacityUnits? units = null) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetDesignCapacity), _batteryIndex),
@@ -103,7 +103,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             CacheGetOrUpdate<string>(this, (nameof(GetEppid), _batteryIndex),
                 (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetPpidString), BatteryDataExpiryInterval);
 
-        public int GetFullChargeCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
+        public int GetFullChargeCapacity(CapacityUnits? units = null) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetFullChargeCapacity), _batteryIndex),
@@ -122,7 +122,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             CacheGetOrUpdate<string>(this, (nameof(GetManufacturerName), _batteryIndex),
                 (_) => GetAndUpdateCacheString(EcMmioBatteryHelper.GetManufacturerString), BatteryDataExpiryInterval);
 
-        public int GetRemainingCapacity(CapacityUnits? units = null!) => CapacityUnitConverter
+        public int GetRemainingCapacity(CapacityUnits? units = null) => CapacityUnitConverter
         (
             units,
             CacheGetOrUpdate<ushort>(this, (nameof(GetRemainingCapacity), _batteryIndex),

@@ -74,7 +74,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             {
                 throw new Exceptions.RetrievalMethodNullResultException("Error initializing EcMmio", ex);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _log?.Debug($"{nameof(EnumerateBiosLogByType)} enumerate {bufferList.Count} log entries in log type {type}");
             }

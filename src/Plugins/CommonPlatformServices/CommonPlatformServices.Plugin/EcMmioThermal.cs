@@ -16,7 +16,6 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             this.Index = index;
             this._log = log;
             this._caller = caller;
-            this._log = log;
             this.Type = type;
             this.Name = name;
         }
@@ -27,8 +26,8 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         public TemperatureInfo? GetCurrentTemperatureReading()
         {
-            return new TemperatureInfo((int)EcMmioThermalHelper.GetThermalTemperatureAndClass(EcMmioThermalRequest.SendThermalTemperatureAndClassRequest(_caller,
-                new byte[] {(byte)Index}).Data.Data).Item1, 0, 0);
+            return new TemperatureInfo(EcMmioThermalHelper.GetThermalTemperatureAndClass(EcMmioThermalRequest.SendThermalTemperatureAndClassRequest(_caller,
+                new byte[] {(byte)Index}).Data.Data).Temperature, 0, 0);
 
         }
 

@@ -568,7 +568,7 @@ public class OsApiBattery : IBattery
                 throw new DtpException("No valid data returned by osApiCaller from Win32BatteryClass");
             }
             // Estimated Charge remaining mapped from Win32BatteryClass to Real Capacity
-            relativeStateOfCharge = (int)win32BatteryEnumerable.Where(bat => (bat["Name"] as string) is string name &&
+            relativeStateOfCharge = win32BatteryEnumerable.Where(bat => (bat["Name"] as string) is string name &&
                                                                                     string.Equals(battName, name, StringComparison.OrdinalIgnoreCase))
                                                           .Select(bat => (int)(ushort)bat["EstimatedChargeRemaining"])
                                                           .FirstOrDefault(-1);

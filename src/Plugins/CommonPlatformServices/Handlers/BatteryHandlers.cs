@@ -57,7 +57,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                     if (battery != BatteryLocation.Unknow)
                     {
                         Regs regs = new Regs();
-                        regs.H.Al = (byte)0xA3;
+                        regs.H.Al = 0xA3;
                         regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
                         regs.H.Bl = (byte)battery;
                         regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
@@ -111,7 +111,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
                 if (battery != BatteryLocation.Unknow)
                 {
                     Regs regs = new Regs();
-                    regs.H.Al = (byte)0xA3;
+                    regs.H.Al = 0xA3;
                     regs.H.Ah = (byte)ACPI_REQUEST_CODE.BATTERY;
                     regs.H.Bl = (byte)battery;
                     regs.H.Bh = (byte)BATTERY_SELECTOR.GET_INFO;
