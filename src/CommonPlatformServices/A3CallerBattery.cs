@@ -27,7 +27,7 @@ public partial class A3CallerBattery : IBattery
     /// <summary>
     ///     Default Constructor
     /// </summary>
-    /// <param name="BatteryLocation"></param>
+    /// <param name="batteryLocation"></param>
     public A3CallerBattery(BatteryLocation batteryLocation, IA3Caller caller, IDtpLog? log)
     {
         BatteryLocation = batteryLocation;
@@ -85,8 +85,8 @@ public partial class A3CallerBattery : IBattery
     /// for some reason.  So, the caller must evaluate the Result object for
     /// proper handling of the return.
     /// </summary>
-    /// <param name="BatteryLocation">The Battery/Device Location.  Values from 0 to 24 are valid locations.</param>
-    /// <param name="infoRequestDataCode"> The Info Request Data code per BIOS Systems Management Proposal</param>
+    /// <param name="batteryLocation">The Battery/Device Location.  Values from 0 to 24 are valid locations.</param>
+    /// <param name="reqDataCode"> The Info Request Data code per BIOS Systems Management Proposal</param>
     /// <returns>uint 2 Byte with the value from Battery in the Torritix System or 0 on device error.</returns>
     private uint GetBatteryInfo(BatteryLocation batteryLocation, InfoRequestDataCode reqDataCode)
     {
@@ -324,11 +324,8 @@ public partial class A3CallerBattery : IBattery
         return (int)((iPScaleField & GetSpecificationInfo()) >> 12);
     }
 
-    // We have added a private method to encapsulate the behavior for getting the battery string
-    // similar to that of the public methods 'GetManufacturerName', 'GetDeviceName', 'GetDeviceChemistry', and 'GetManufacturerData'
-    // because they share the same underlying implementation. The method takes in an additional parameter of type 'StringRequestDataCode'
-    // named 'reqDataCode' to specify which data code is requested.
-    // This refactoring removes duplicates and makes it easier to use and maintain.
+    // Gets the battery string for 'GetManufacturerName', 'GetDeviceName', 'GetDeviceChemistry', and 'GetManufacturerData',
+    // which share this implementation; 'reqDataCode' specifies which data code is requested.
     private string GetBatteryString(BatteryLocation batteryLocation, StringRequestDataCode reqDataCode,
         uint buffSize = _buffSize)
     {

@@ -12,7 +12,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces
         public int Index { get; }
 
         /// <summary>
-        /// contains a copy of the log retrieved by <see cref="IBiosLogCaller"/>
+        /// contains a copy of the log retrieved by <see cref="IBiosLog"/>
         /// </summary>
         public byte[] RawBuffer { get; }
 
@@ -30,7 +30,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces
         }
 
         /// <summary>
-        /// used after <see cref="IBiosLogCaller.GetLog()"/> to determine if we hit the end of log
+        /// used after <see cref="IBiosLog.EnumerateBiosLogByType"/> to determine if we hit the end of log
         /// </summary>
         public bool EndOfLog()
         {
