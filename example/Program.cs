@@ -154,7 +154,11 @@ Show("cTDP level 2", () => $"{cps.GetTapp<ICpuMmioTapp>().ConfigurableTDPLevel2.
 Show("MSR tap", () => cps.GetTapp<IMsrTapp>().GetType().Name);
 
 Section("Intel IPF");
-Show("Platform.Battery", () => cps.GetIntelIpfClient("{}").GetNode("Platform.Battery"));
+Show("Platform.Battery", () =>
+{
+    using var client = cps.GetIntelIpfClient("{}");
+    return client.GetNode("Platform.Battery");
+});
 
 Section("ControlVault");
 Show("Supported", () => cps.CVTelemetryBroadcom!.IsSupported());

@@ -113,12 +113,26 @@ public class BiosIqTests
     [Fact]
     public void EspRecordsAreReadAndTamperedFilesSkipped()
     {
+        var standardError = Console.Error;
+        var log = new StringWriter();
+        Console.SetError(log);
         var records = new EspBiosIqTelemetry(TestMachine.Log).OffloadedRecords;
+        Console.SetError(standardError);
 
         var file = Assert.Single(records).Value;
         Assert.Equal("Bios_Telemetry_0001.json", file.FileName);
         Assert.Equal(TestMachine.Expect(("TX5301A", "0B7D", 2u), ("TX7455B", "0C21", 1u)), (file.ServiceTag, file.SystemId, file.NumberOfRecords));
         Assert.Equal(TestMachine.Expect(new DateTime(2026, 11, 29, 7, 45, 12), new DateTime(2026, 12, 1, 18, 2, 33)), file.Time);
         Assert.Contains("\"Event\":\"Boot\"", file.Records[0]);
+        Assert.Equal(!TestMachine.IsArm, log.ToString().Contains("ESP Record File has been tampered with"));
+
+        TestMachine.WithChanged("esp/EFI/Torritix/BiosTelemetry/Bios_Telemetry_0003.json", _ => "{\"UefiTime\":", _ =>
+        {
+            Assert.Equal("Bios_Telemetry_0001.json", Assert.Single(new EspBiosIqTelemetry(TestMachine.Log).OffloadedRecords).Key);
+        });
+        TestMachine.WithChanged("machine.txt", text => text.Replace("esplabel=SYSTEM", "esplabel="), _ =>
+        {
+            Assert.Equal("Bios_Telemetry_0001.json", Assert.Single(new EspBiosIqTelemetry(TestMachine.Log).OffloadedRecords).Key);
+        });
     }
 }

@@ -54,6 +54,9 @@ public class CpuIpfControlVaultTests
         Assert.StartsWith("{\"type\":\"array\"", client.GetSchema("Platform.Battery", SchemaType.Query));
         Assert.Contains("node not found: Platform.Fan", Assert.ThrowsAny<Exception>(() => client.GetNode("Platform.Fan")).Message);
         Assert.Contains("invalid client configuration", Assert.ThrowsAny<Exception>(() => plugin.GetIntelIpfClient("client=CPS")).Message);
+
+        client.Dispose();
+        Assert.Contains("invalid client handle", Assert.ThrowsAny<Exception>(() => client.GetNode("Platform.Battery")).Message);
     }
 
     [Fact]

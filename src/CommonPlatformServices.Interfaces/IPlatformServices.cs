@@ -60,9 +60,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Interfaces
     }
 
     /// <summary>
-    /// A client of the Intel IPF node library.
+    /// A client of the Intel IPF node library; disposing it destroys the client.
     /// </summary>
-    public interface IIntelIpfClient
+    public interface IIntelIpfClient : IDisposable
     {
         string GetNode(string path);
         string QueryNode(string path);

@@ -4,6 +4,7 @@
 static char loaded[PATH_MAX];
 static Lines ipf;
 static intptr_t last_handle;
+static unsigned char *open_client; /* open_client[handle]: 1 from create to destroy */
 
 static void ipf_sync(void)
 {
@@ -11,6 +12,12 @@ static void ipf_sync(void)
         return;
     lines_load(&ipf, loaded, "ipf.txt");
     last_handle = 0;
+}
+
+/* 1 when handle is a client created and not yet destroyed. */
+static int client_open(intptr_t handle)
+{
+    return handle > 0 && handle <= last_handle && open_client[handle];
 }
 
 /* Writes the message into error (truncated to errorSize) and returns 0. */
@@ -49,7 +56,7 @@ static int ipf_answer(const char *kind, const char *path, intptr_t handle, char 
     int rc = 0;
 
     ipf_sync();
-    if (handle == 0)
+    if (!client_open(handle))
         snprintf(message, sizeof message, "invalid client handle");
     else if (kind == NULL)
         snprintf(message, sizeof message, "invalid schema type");
@@ -92,13 +99,30 @@ int IpfCreateClient(const char *config, intptr_t *handle, char *error, int error
         message = "IPF service is not available";
     else if (!config_ok(config) || handle == NULL)
         message = "invalid client configuration";
+    if (message == NULL) {
+        open_client = realloc(open_client, (size_t)last_handle + 2);
+        open_client[++last_handle] = 1;
+    }
     if (handle != NULL)
-        *handle = message == NULL ? ++last_handle : 0;
+        *handle = message == NULL ? last_handle : 0;
     if (tracing() && message == NULL)
         fprintf(stderr, "[IPF] create %s => ok handle=%ld\n", config, (long)last_handle);
     else if (tracing())
         fprintf(stderr, "[IPF] create %s => error %s\n", config != NULL ? config : "", message);
     return message == NULL ? 1 : fail(error, errorSize, message);
+}
+
+int IpfDestroyClient(intptr_t handle)
+{
+    int rc;
+
+    ipf_sync();
+    rc = client_open(handle);
+    if (rc)
+        open_client[handle] = 0;
+    if (tracing())
+        fprintf(stderr, "[IPF] destroy handle=%ld => %s\n", (long)handle, rc ? "ok" : "error invalid client handle");
+    return rc;
 }
 
 int IpfGetNode(const char *path, intptr_t handle, char *json, int jsonSize, char *error, int errorSize)

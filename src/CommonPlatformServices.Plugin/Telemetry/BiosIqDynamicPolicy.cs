@@ -118,17 +118,18 @@ public class BiosIqDynamicPolicy
                 SelectQuery   mgmtQuery   = new ( $"SELECT * FROM {BiqLogClassPath}" );
                 using ManagementObjectSearcher searcher = new ( ourNamespace, mgmtQuery ); // searcher's return results MUST be disposed manually
                 
-                var biosIqManagementObject = searcher.Get().OfType<ManagementObject>().ToList().First();
+                using ManagementObjectCollection searchResults = searcher.Get();
+                using var biosIqManagementObject = searchResults.OfType<ManagementObject>().ToList().First();
 
                 var policyBufferToWrite = ConstructPolicyBuffer( );
                 this.HexDumpBuffer( policyBufferToWrite, this._policySize, "SetPolicy" );
 
 
-                ManagementBaseObject methodParameters =   biosIqManagementObject.GetMethodParameters( "SetBiosIqPolicy" );
+                using ManagementBaseObject methodParameters =   biosIqManagementObject.GetMethodParameters( "SetBiosIqPolicy" );
                 methodParameters[ "PolicySize" ]      =   _policySize;
                 methodParameters[ "BiosIqPolicy" ]    =   policyBufferToWrite;
 
-                ManagementBaseObject methodResult     =   biosIqManagementObject.InvokeMethod( "SetBiosIqPolicy", methodParameters, null );
+                using ManagementBaseObject methodResult     =   biosIqManagementObject.InvokeMethod( "SetBiosIqPolicy", methodParameters, null );
 
                 if ( ( int ) methodResult[ "Status" ] != 0 )
                 {
@@ -154,11 +155,12 @@ public class BiosIqDynamicPolicy
                 SelectQuery   mgmtQuery   = new ( $"SELECT * FROM {BiqLogClassPath}" );
                 using ManagementObjectSearcher searcher = new ( ourNamespace, mgmtQuery ); // searcher's return results MUST be disposed manually
                 
-                var biosIqManagementObject = searcher.Get().OfType<ManagementObject>().ToList().First();
+                using ManagementObjectCollection searchResults = searcher.Get();
+                using var biosIqManagementObject = searchResults.OfType<ManagementObject>().ToList().First();
 
-                ManagementBaseObject inParams = biosIqManagementObject.GetMethodParameters( "GetBiosIqPolicy" );
+                using ManagementBaseObject inParams = biosIqManagementObject.GetMethodParameters( "GetBiosIqPolicy" );
 
-                ManagementBaseObject result = biosIqManagementObject.InvokeMethod( "GetBiosIqPolicy", inParams, null );
+                using ManagementBaseObject result = biosIqManagementObject.InvokeMethod( "GetBiosIqPolicy", inParams, null );
 
 
                 if ( ( int ) result[ "Status" ] != 0 )

@@ -80,8 +80,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             try
             {
                 using (var classInstance = new ManagementClass("root\\dcim\\sysman\\diagnostics:LegacyDiags"))
+                using (var instances = classInstance.GetInstances())
                 {
-                    using (classInstance.GetInstances().OfType<ManagementObject>().First())
+                    using (instances.OfType<ManagementObject>().First())
                     {
                     }
                 }
@@ -104,8 +105,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             try
             {
                 using (var classInstance = new ManagementClass("ROOT\\WMI:DDVWmiMethodFunction"))
+                using (var instances = classInstance.GetInstances())
                 {
-                    using (classInstance.GetInstances().OfType<ManagementObject>().First())
+                    using (instances.OfType<ManagementObject>().First())
                     {
                     }
                 }
@@ -128,8 +130,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities
             try
             {
                 using (var classInstance = new ManagementClass("root/dcim/sysman/ecinterface:OpaqueAccess"))
+                using (var instances = classInstance.GetInstances())
                 {
-                    using (classInstance.GetInstances().OfType<ManagementObject>().First())
+                    using (instances.OfType<ManagementObject>().First())
                     {
                     }
                 }

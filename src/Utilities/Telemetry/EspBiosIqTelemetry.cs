@@ -60,7 +60,16 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                     {
                         continue;
                     }
-                    var json = JsonDocument.Parse(File.ReadAllText(file.FullName, new ASCIIEncoding()).Replace("\0", ""));
+                    JsonDocument json;
+                    try
+                    {
+                        json = JsonDocument.Parse(File.ReadAllText(file.FullName, new ASCIIEncoding()).Replace("\0", ""));
+                    }
+                    catch (JsonException e)
+                    {
+                        _log?.Error("Failure during FetchOffloadRecordsFromEsp").Debug(e);
+                        continue;
+                    }
 
                     try
                     {
@@ -72,6 +81,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                         if (numRecords != telemetryRecords.GetArrayLength())
                         {
                             var exception = new DtpException("ESP Record File has been tampered with");
+                            _log?.Error("Failure during FetchOffloadRecordsFromEsp").Debug(exception);
                             continue;
                         }
 
@@ -116,9 +126,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
             return GetEspDriveLetter();
         }
 
-        private bool RunDiskPartProcess(string[] commands, out StreamReader output)
+        private bool RunDiskPartProcess(string[] commands, out StringReader output)
         {
-            var diskpart = new System.Diagnostics.Process()
+            using var diskpart = new System.Diagnostics.Process()
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo()
                 {
@@ -137,7 +147,10 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                 inputStreamWriter.Close();
 
                 diskpart.WaitForExit();
-                output = diskpart.StandardOutput;
+                using (var standardOutput = diskpart.StandardOutput)
+                {
+                    output = new StringReader(standardOutput.ReadToEnd());
+                }
 
                 return diskpart.ExitCode == 0;
             }
@@ -205,7 +218,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices.Utilities.Telemetry
                     {
                         var details = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        if (details[4].Equals("FAT32"))
+                        if (details[4].Equals("FAT32") || (details[3].Equals("FAT32") && details[2].Length == 1))
                         {
                             return details[2].ToCharArray()[0];
                         }

@@ -12,6 +12,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
     public interface IIntelIpfApi
     {
         bool CreateClient(string config, out nint clientHandle, StringBuilder error, int errorSize);
+        bool DestroyClient(nint clientHandle);
         bool GetNode(string path, nint clientHandle, StringBuilder json, int jsonSize, StringBuilder error, int errorSize);
         bool QueryNode(string path, nint clientHandle, StringBuilder json, int jsonSize, StringBuilder error, int errorSize);
         bool GetSchema(string path, nint clientHandle, SchemaType schemaType, StringBuilder json, int jsonSize, StringBuilder error, int errorSize);
@@ -36,6 +37,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
         private static extern bool IpfCreateClient(string config, out nint clientHandle, StringBuilder error, int errorSize);
 
         [DllImport(IpfLibrary)]
+        private static extern bool IpfDestroyClient(nint clientHandle);
+
+        [DllImport(IpfLibrary)]
         private static extern bool IpfGetNode(string path, nint clientHandle, StringBuilder json, int jsonSize, StringBuilder error, int errorSize);
 
         [DllImport(IpfLibrary)]
@@ -46,6 +50,9 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
         public bool CreateClient(string config, out nint clientHandle, StringBuilder error, int errorSize) =>
             IpfCreateClient(config, out clientHandle, error, errorSize);
+
+        public bool DestroyClient(nint clientHandle) =>
+            IpfDestroyClient(clientHandle);
 
         public bool GetNode(string path, nint clientHandle, StringBuilder json, int jsonSize, StringBuilder error, int errorSize) =>
             IpfGetNode(path, clientHandle, json, jsonSize, error, errorSize);

@@ -82,5 +82,13 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
 
             return strbuf.ToString();
         }
+
+        /// <summary>
+        /// Destroys the IPF client
+        /// </summary>
+        public void Dispose()
+        {
+            _api.DestroyClient(_clientHandle);
+        }
     }
 }

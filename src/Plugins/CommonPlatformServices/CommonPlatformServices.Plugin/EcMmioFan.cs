@@ -22,6 +22,7 @@ namespace Torritix.GalveVex.Plugins.CommonPlatformServices
             Index = index;
             Type = fanType;
             Name = name;
+            ItemId = $"{name}{index}";
         }
         public int Index { get; init; }
         public FanType Type { get; init; }

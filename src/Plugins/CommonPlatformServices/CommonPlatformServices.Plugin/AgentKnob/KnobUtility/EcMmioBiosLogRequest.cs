@@ -13,7 +13,7 @@ public static class EcMmioBiosLogRequest
 		{
 			throw new DtpException($"Failure in EC MMIO command " +
 			                       "MmioEcGetLog " +
-			                       $"{subCommandParameters}: " +
+			                       $"{BitConverter.ToString(subCommandParameters)}: " +
 			                       $"{response.Header.Status}, DataLength = {response.Header.DataLength}");
 		}
 
